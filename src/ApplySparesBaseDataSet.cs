@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Collections.Specialized;
 
-using Elderel.Library2;
 using Elderel.Library2.Data;
 using Elderel.Library2.Right;
 using Elderel.Library2.Utility;

@@ -3,7 +3,6 @@ namespace Elderel.AlviZo.Data
 	using System;
 	using System.Data;
 
-	using Elderel.Model2;
 	using Elderel.Library2.Data;
 	using Elderel.Library2.Utility;
 	using Elderel.Library2.Exceptions;

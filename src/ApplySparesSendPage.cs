@@ -3,7 +3,6 @@ namespace Elderel.AlviZo.Data
 	using System.Web.UI;
 	using Elderel.Library2.Web;
 	using Elderel.Library2.Data;
-	using Elderel.Library2.Resources;
 	using Elderel.Library2.Exceptions;
     
 	[WebPageAttribute("ApplySparesSend", Description="维修中心配件申请发送", Author="rroe", CreateDate="2004-07-08")]

@@ -4,7 +4,6 @@ namespace Elderel.AlviZo.Data
 	using System.Data;
 	using System.Data.SqlClient;
 	using System.Text.RegularExpressions;
-	using Elderel.Model2;
 	using Elderel.Library2.Data;
 	using Elderel.Library2.Utility;
 	using Elderel.Library2.Exceptions;

@@ -3,7 +3,6 @@ namespace Elderel.AlviZo.Data
 	using System.Web.UI;
 	using Elderel.Library2.Web;
 	using Elderel.Library2.Data;
-	using Elderel.Library2.Resources;
 	using Elderel.Library2.Exceptions;
 
 	[WebPageAttribute("ApplySparesShopSendHeadPage", Description="维修站配件申请发送总部", Author="jdoe", CreateDate="2004-07-08")]

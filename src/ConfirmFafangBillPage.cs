@@ -4,8 +4,6 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using Elderel.Library2.Data;
 using Elderel.Library2.Exceptions;
-using Elderel.Library2.Forms;
-using Elderel.Library2.Html;
 using Elderel.Library2.Utility;
 using Elderel.Library2.Web;
 

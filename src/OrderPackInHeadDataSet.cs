@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Collections.Specialized;
 using System.Web.UI;
-using Elderel.WorkFlow;
 using Elderel.Library2.Utility;
 using Elderel.Library2.Data;
 using Elderel.Model2.Stock2;

@@ -10,7 +10,6 @@ using Elderel.Library2.Data;
 using Elderel.Library2.Config;
 using Elderel.Library2.Utility;
 using Elderel.Library2.Right;
-using Elderel.WorkFlow;
 
 namespace Elderel.AlviZo.Data
 {
