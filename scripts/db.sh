@@ -14,5 +14,5 @@ if ! pg_isready -q; then
   chown postgres .run
   runuser -u postgres -- pg_ctl -D "$PWD/.run/pgdata" -o "-p $PGPORT -k /tmp -c listen_addresses=127.0.0.1" -l "$PWD/.run/pg.log" -w start > /dev/null
 fi
-psql -q -c "DROP DATABASE IF EXISTS spares WITH (FORCE)" -c "CREATE DATABASE spares" postgres
+PGOPTIONS=--client-min-messages=warning psql -q -c "DROP DATABASE IF EXISTS spares WITH (FORCE)" -c "CREATE DATABASE spares" postgres
 psql -q -v ON_ERROR_STOP=1 -f db/schema.sql -f db/seed.sql spares

@@ -709,7 +709,7 @@ namespace Elderel.AlviZo.Data
 						case UpdateKind.Insert:
 							e.Row["AB_STATUS"] = "新建";
 							e.Row["AB_SEND_SHOP"] = Info.RoleID;
-							e.Row["AB_SHOP_ID"] = e.Row["AB_RECEIVE_SHOP"];
+							e.Row["AB_SHOP_ID"] = e.Row["AB_RECEIVE_SHOP"] = PostDataSet.Tables[TableName].Rows[0]["AB_RECEIVE_SHOP"];
 							break;
 						case UpdateKind.Update:
 							break;

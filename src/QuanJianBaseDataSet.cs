@@ -70,9 +70,8 @@ namespace Elderel.AlviZo.Data
 
 		protected override void FillUpdateTables(object key, PageStyle style)
 		{
-			// With an empty condition, as AllQueJianDataSet returns, this builds a WHERE clause
-			// with nothing after it.
-			BrowseInfo.ChangeSql("SELECT * FROM V_QUEJIAN WHERE " + GetListCondition(),"ST_APPLY_BILL_DETAIL",
+			// An empty condition, as AllQueJianDataSet returns, adds no WHERE clause.
+			BrowseInfo.ChangeSql("SELECT * FROM V_QUEJIAN" + (GetListCondition() == "" ? "" : " WHERE " + GetListCondition()),"ST_APPLY_BILL_DETAIL",
 				DbConnection,
 				this);	
 			MidSearchFields.FillDataSet(this);
@@ -143,10 +142,7 @@ namespace Elderel.AlviZo.Data
 		{
 			return "PC_PARENT_ID =98";
 		}
-		/// <summary>
-		/// This points to the BXQueJian source, just as the two reports below it do.
-		/// </summary>
-		public override string GetDefaultPage(PageStyle style, bool isPost) => "../Library/WebListPage.aspx?Source=BXQueJian";
+		public override string GetDefaultPage(PageStyle style, bool isPost) => "../Library/WebListPage.aspx?Source=KTQueJian";
 	}
 
 	[DataSet("QTQueJian",Description="其他缺件",Author	= "dev", CreateDate = "2004-09-17")]
@@ -160,7 +156,7 @@ namespace Elderel.AlviZo.Data
 		{
 			return "(PC_PARENT_ID != 98 AND PC_PARENT_ID != 2101 AND PC_PARENT_ID != 4106)";
 		}
-		public override string GetDefaultPage(PageStyle style, bool isPost) => "../Library/WebListPage.aspx?Source=BXQueJian";
+		public override string GetDefaultPage(PageStyle style, bool isPost) => "../Library/WebListPage.aspx?Source=QTQueJian";
 	}
 
 	[DataSet("QueJian",Description="缺件",Author	= "dev", CreateDate = "2004-09-17")]
@@ -174,7 +170,7 @@ namespace Elderel.AlviZo.Data
 			return "";
 		}
 
-		public override string GetDefaultPage(PageStyle style, bool isPost) => "../Library/WebListPage.aspx?Source=AllQueJian";
+		public override string GetDefaultPage(PageStyle style, bool isPost) => "../Library/WebListPage.aspx?Source=QueJian";
 	}
 
 }

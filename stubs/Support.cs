@@ -9,13 +9,13 @@ using Elderel.Library2.Exceptions;
 
 namespace Elderel.Library2.Config
 {
+	/// <summary>The application settings, read once.</summary>
 	public static class ConfigSetting
 	{
-		/// <summary>The database connection, from the ConnectionString application setting.</summary>
-		public static string ConnectionString
-		{
-			get { return ConfigurationManager.AppSettings["ConnectionString"]; }
-		}
+		/// <summary>The database connection.</summary>
+		public static readonly string ConnectionString = ConfigurationManager.AppSettings["ConnectionString"];
+		/// <summary>The assemblies whose data sets and pages are found by alias, comma-separated.</summary>
+		public static readonly string DataAssemblies = ConfigurationManager.AppSettings["DataAssemblies"] ?? "";
 	}
 }
 

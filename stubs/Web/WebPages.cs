@@ -3,7 +3,6 @@
 // and the sign-in stand-in.
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Data;
 using System.IO;
 using System.Reflection;
@@ -73,7 +72,7 @@ namespace Elderel.Library2.Web
 			{
 				if (fTypes.Count == 0)
 				{
-					foreach (string name in (ConfigurationManager.AppSettings["DataAssemblies"] ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+					foreach (string name in ConfigSetting.DataAssemblies.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
 						Assembly.Load(name.Trim());
 					foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
 					{
