@@ -6,6 +6,7 @@ using System.Threading;
 using System.Web;
 using Elderel.Library2.Config;
 using Elderel.Library2.Data;
+using Elderel.AlviZo.Data;
 using Elderel.Library2.Web;
 using Npgsql;
 using Xunit;
@@ -73,6 +74,16 @@ namespace Spares.Tests
 			}
 		}
 
+		public static DataTable Rows(string sql)
+		{
+			using (NpgsqlConnection conn = new NpgsqlConnection(fConnection))
+			{
+				DataTable table = new DataTable();
+				new NpgsqlDataAdapter(sql, conn).Fill(table);
+				return table;
+			}
+		}
+
 		public static double Number(string sql)
 		{
 			return Convert.ToDouble(Scalar(sql));
@@ -82,12 +93,58 @@ namespace Spares.Tests
 		public static string Apply<T>(int user, string part, string name, double price, int num, string repairOrder = "") where T : XmlDataSet, new()
 		{
 			T ds = Open<T>(user);
-			bool saved = ds.Post(PageStyle.Insert, Form("ST_APPLY_BILL.AB_ID.0", "", "ST_APPLY_BILL.AB_RECEIVE_SHOP.0", "2", "ST_APPLY_BILL.AB_NOTE.0", "test",
+			bool saved = ds.Post(PageStyle.Insert, Form("ST_APPLY_BILL.AB_ID.0", "0", "ST_APPLY_BILL.AB_RECEIVE_SHOP.0", "2", "ST_APPLY_BILL.AB_NOTE.0", "test",
 				"ST_APPLY_BILL_DETAIL.ABD_ID.0", "", "ST_APPLY_BILL_DETAIL.ABD_INVOICE_NO.0", part, "ST_APPLY_BILL_DETAIL.hdABD_INVOICE_NO.0", part,
 				"ST_APPLY_BILL_DETAIL.ABD_INVOICE_NAME.0", name, "ST_APPLY_BILL_DETAIL.FT_PRICE3.0", price.ToString(),
 				"ST_APPLY_BILL_DETAIL.ABD_NUM.0", num.ToString(), "ST_APPLY_BILL_DETAIL.ABD_RP_ID.0", repairOrder, "ST_APPLY_BILL_DETAIL.ABD_NOTE.0", ""));
 			Assert.True(saved, ds.ErrorObjects.Count > 0 ? ds.ErrorObjects[0].ErrorMessage : "");
 			return Scalar("SELECT MAX(AB_ID) FROM ST_APPLY_BILL").ToString();
+		}
+	
+		/// <summary>A shop application of one part, sent to head office.</summary>
+		public static string Pending(string part, string name, double price, int num)
+		{
+			string id = Apply<ApplySparesShopDataSet>(Shop, part, name, price, num);
+			RunPage("ApplySparesShopSendHeadPage", Shop, "ID=" + id + "&RetURL=/list.aspx");
+			return id;
+		}
+
+		/// <summary>Puts aside what earlier tests left pending, so that slips hold only this test's lines.</summary>
+		public static void ClearPending()
+		{
+			Scalar("UPDATE ST_APPLY_BILL SET AB_STATUS = '搁置' WHERE AB_STATUS IN ('在总部', '缺件'); UPDATE ST_ORDER_BILL SET AB_STATUS = '搁置'");
+		}
+
+		public static string SlipOf(string applyId)
+		{
+			return Scalar("SELECT MAX(O.ABD_AB_ID) FROM ST_ORDER_BILL_DETAIL O JOIN ST_APPLY_BILL_DETAIL A ON O.ABD_APPLY_ID = A.ABD_ID WHERE A.ABD_AB_ID = " + applyId).ToString();
+		}
+
+		/// <summary>Packs every open line of the slip into box through the pack form.</summary>
+		public static bool Pack(string slip, string box)
+		{
+			OrderPackInHeadDataSet ds = Open<OrderPackInHeadDataSet>(Head);
+			NameValueCollection form = Form("ST_ORDER_BILL.AB_ID.0", slip, "ST_PACKAGE.PK_PACKAGE_NO.0", box, "ST_PACKAGE.PK_PKG_SEND_DATE.0", "");
+			DataTable lines = Rows("SELECT ABD_ID, ABD_LEAVE_NUM, ABD_RECEIVE_COM FROM ST_ORDER_BILL_DETAIL WHERE ABD_AB_ID = " + slip);
+			for (int i = 0; i < lines.Rows.Count; i++)
+			{
+				form.Add("ST_ORDER_BILL_DETAIL.ABD_ID." + i, lines.Rows[i][0].ToString());
+				form.Add("ST_ORDER_BILL_DETAIL.ABD_SEND_NUM." + i, lines.Rows[i][1].ToString());
+				form.Add("ST_ORDER_BILL_DETAIL.ABD_RECEIVE_COM." + i, lines.Rows[i][2].ToString());
+			}
+			return ds.Post(PageStyle.Update, form);
+		}
+
+		/// <summary>A pending shop application made into a slip, confirmed and packed into box; returns the application.</summary>
+		public static string Packed(string part, string name, int num, string box)
+		{
+			ClearPending();
+			string id = Pending(part, name, 100, num);
+			RunPage("CreateOrderBillPage", Head, "");
+			string slip = SlipOf(id);
+			RunPage("ConfirmFafangBillPage", Head, "ID=" + slip);
+			Assert.True(Pack(slip, box));
+			return id;
 		}
 	}
 }

@@ -148,13 +148,15 @@ namespace Elderel.Library2.Data
 			MidSearchFields.FillDataSet(this);
 		}
 
-		/// <summary>The empty tables of TableInfoCollection, and a new main row when the form is opened.</summary>
+		/// <summary>The empty tables of TableInfoCollection and a new main row, which takes the posted main row's values.</summary>
 		protected virtual void FillInsertTables(bool isPost)
 		{
 			foreach (SQLTableInfo info in TableInfoCollection)
 				info.FillData(this, DbConnection, "WHERE 0=1");
-			if (!isPost)
-				Tables[TableName].Rows.Add(Tables[TableName].NewRow());
+			DataRow row = Tables[TableName].NewRow();
+			if (isPost && PostDataSet.Tables[TableName] != null)
+				CopyPosted(PostDataSet.Tables[TableName].Rows[0], row);
+			Tables[TableName].Rows.Add(row);
 		}
 
 		protected virtual void FillUpdateTables(object key, PageStyle style)
@@ -306,7 +308,8 @@ namespace Elderel.Library2.Data
 				DataRow row = null;
 				foreach (DataRow candidate in table.Rows)
 				{
-					bool same = candidate.RowState != DataRowState.Deleted;
+					if (candidate.RowState == DataRowState.Deleted) continue;
+					bool same = true;
 					foreach (string key in info.Keys)
 						same &= posted.Columns.Contains(key) && candidate[key].ToString() ==
 							postRow[key, deleted ? DataRowVersion.Original : DataRowVersion.Current].ToString();
