@@ -145,18 +145,18 @@ namespace Elderel.AlviZo.Data
 		/// </summary>
 		public void ConfirmCreateOrderBill(string id)
 		{
+			// This flag is a static field of OrderBillInHeadDataSet, so it is shared by every
+			// request in the application domain. While it is set, issuing and force-closing
+			// both refuse to start, and a refused call leaves it to its holder.
+			if (OrderBillInHeadDataSet.fIsCreating)
+			{
+				ErrorPageException ep = new ErrorPageException();
+				ep.ErrorTitle = "并发操作";
+				ep.ErrorBody = "已经有人在打印，请稍等。";
+				throw ep;
+			}
 			try
 			{
-				// This flag is a static field of OrderBillInHeadDataSet, so it is shared by every
-				// request in the application domain. While it is set, issuing and force-closing
-				// both refuse to start.
-				if (OrderBillInHeadDataSet.fIsCreating)
-				{
-					ErrorPageException ep = new ErrorPageException();
-					ep.ErrorTitle = "并发操作";
-					ep.ErrorBody = "已经有人在打印，请稍等。";
-					throw ep;
-				}
 				OrderBillInHeadDataSet.fIsCreating = true;
 
 				//申请单记录集
@@ -389,7 +389,7 @@ namespace Elderel.AlviZo.Data
 			}
 			finally
 			{
-				// The flag is cleared on every exit, including every error thrown above.
+				// The flag is cleared on every exit after it was taken, including every error thrown above.
 				OrderBillInHeadDataSet.fIsCreating = false;
 			}
 		}
@@ -399,15 +399,15 @@ namespace Elderel.AlviZo.Data
 		/// </summary>
 		public void FinishBill(string id)
 		{
+			if (OrderBillInHeadDataSet.fIsCreating)
+			{
+				ErrorPageException ep = new ErrorPageException();
+				ep.ErrorTitle = "并发操作";
+				ep.ErrorBody = "已经有人在打印，请稍等。";
+				throw ep;
+			}
 			try
 			{
-				if (OrderBillInHeadDataSet.fIsCreating)
-				{
-					ErrorPageException ep = new ErrorPageException();
-					ep.ErrorTitle = "并发操作";
-					ep.ErrorBody = "已经有人在打印，请稍等。";
-					throw ep;
-				}
 				OrderBillInHeadDataSet.fIsCreating = true;
 
 				//申请单记录集

@@ -83,7 +83,7 @@ namespace Spares.Tests
 
 			ApplySparesShopDataSet form = Open<ApplySparesShopDataSet>(Shop);
 			form.FillEdit(PageStyle.Insert, null);
-			Assert.Equal(50000.0, Convert.ToDouble(form.Tables["ST_APPLY_BILL"].Rows[0]["AB_LIMIT"]), 0);
+			Assert.Equal(Number("SELECT ML_LIMIT FROM ST_MONEY_LIMIT WHERE ML_SHOP_ID = 3"), form.Tables["ST_APPLY_BILL"].Rows[0]["AB_LIMIT"]);
 			Assert.Equal("ApplySparesShop", form.Tables["EB_CONFIG"].Rows[0]["ST_SOURCE"]);
 		}
 
