@@ -1,0 +1,16 @@
+<?xml version="1.0" encoding="utf-8"?>
+<xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform">
+  <xsl:import href="../Common.xslt"/>
+  <xsl:variable name="title" select="'发放单'"/>
+  <xsl:template match="ST_ORDER_BILL" mode="actions">
+    <xsl:call-template name="link"><xsl:with-param name="key" select="AB_ID"/><xsl:with-param name="text" select="'查看'"/></xsl:call-template>
+    <xsl:call-template name="link"><xsl:with-param name="page" select="'WebUpdatePage'"/><xsl:with-param name="key" select="AB_ID"/><xsl:with-param name="text" select="'修改数量'"/></xsl:call-template>
+    <xsl:call-template name="link"><xsl:with-param name="page" select="'WebXmlPage'"/><xsl:with-param name="to" select="'ConfirmFafangBillPage'"/><xsl:with-param name="key" select="AB_ID"/><xsl:with-param name="text" select="'发放确认'"/></xsl:call-template>
+  </xsl:template>
+  <xsl:template name="body">
+    <p><a href="WebXmlPage.aspx?Source=CreateOrderBillPage">生成发放单</a></p>
+    <xsl:call-template name="list">
+      <xsl:with-param name="cols" select="'AB_ORDER_ID|发放单号||;AB_BGY|货位||CD_FITTINGS_POSITION;AB_STATUS|状态||;AB_CREATE_ID|创建人||;AB_CREATE_DATE|创建日期||;AB_FAFANG_ID|发放人||;'"/>
+    </xsl:call-template>
+  </xsl:template>
+</xsl:stylesheet>
