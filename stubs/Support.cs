@@ -109,7 +109,6 @@ namespace Elderel.Library2.Utility
 			StringBuilder text = new StringBuilder();
 			foreach (DataRow row in table.Rows)
 			{
-				if (row.RowState == DataRowState.Deleted) continue;
 				if (text.Length > 0) text.Append(separator);
 				text.Append(quote).Append(row[field].ToString().Replace(quote.ToString(), new string(quote, 2))).Append(quote);
 			}

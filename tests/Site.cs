@@ -96,7 +96,8 @@ namespace Spares.Tests
 			bool saved = ds.Post(PageStyle.Insert, Form("ST_APPLY_BILL.AB_ID.0", "0", "ST_APPLY_BILL.AB_RECEIVE_SHOP.0", "2", "ST_APPLY_BILL.AB_NOTE.0", "test",
 				"ST_APPLY_BILL_DETAIL.ABD_ID.0", "", "ST_APPLY_BILL_DETAIL.ABD_INVOICE_NO.0", part, "ST_APPLY_BILL_DETAIL.hdABD_INVOICE_NO.0", part,
 				"ST_APPLY_BILL_DETAIL.ABD_INVOICE_NAME.0", name, "ST_APPLY_BILL_DETAIL.FT_PRICE3.0", price.ToString(),
-				"ST_APPLY_BILL_DETAIL.ABD_NUM.0", num.ToString(), "ST_APPLY_BILL_DETAIL.ABD_RP_ID.0", repairOrder, "ST_APPLY_BILL_DETAIL.ABD_NOTE.0", ""));
+				"ST_APPLY_BILL_DETAIL.ABD_NUM.0", num.ToString(), "ST_APPLY_BILL_DETAIL.ABD_RP_ID.0", repairOrder, "ST_APPLY_BILL_DETAIL.ABD_NOTE.0", "",
+				"ST_APPLY_BILL_DETAIL.ABD_ID.1", "", "ST_APPLY_BILL_DETAIL.ABD_INVOICE_NO.1", "", "ST_APPLY_BILL_DETAIL.ABD_NUM.1", "", "ST_APPLY_BILL_DETAIL.ABD_RP_ID.1", ""));
 			Assert.True(saved, ds.ErrorObjects.Count > 0 ? ds.ErrorObjects[0].ErrorMessage : "");
 			return Scalar("SELECT MAX(AB_ID) FROM ST_APPLY_BILL").ToString();
 		}

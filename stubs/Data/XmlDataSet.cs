@@ -251,7 +251,7 @@ namespace Elderel.Library2.Data
 				DataTable posted = PostDataSet.Tables[constraint.TableName];
 				if (posted == null || !posted.Columns.Contains(constraint.FieldName)) continue;
 				for (int i = 0; i < posted.Rows.Count; i++)
-					if (posted.Rows[i].RowState != DataRowState.Deleted && !constraint.CheckError(posted.Rows[i][constraint.FieldName].ToString(), i))
+					if (!constraint.CheckError(posted.Rows[i][constraint.FieldName].ToString(), i))
 						ErrorObjects.Add(constraint.NewErrorObject(i));
 			}
 			if (ErrorObjects.Count > 0)
@@ -276,7 +276,7 @@ namespace Elderel.Library2.Data
 			return true;
 		}
 
-		/// <summary>Posted fields named TABLE.COLUMN.ROW become text rows of their tables, accepted so that Delete marks them.</summary>
+		/// <summary>Posted fields named TABLE.COLUMN.ROW become text rows of their tables; a row the data set deletes is gone.</summary>
 		public static DataSet BuildPostDataSet(NameValueCollection form)
 		{
 			DataSet post = new DataSet();
@@ -294,32 +294,27 @@ namespace Elderel.Library2.Data
 				}
 				row[parts[1]] = form[name];
 			}
-			post.AcceptChanges();
 			return post;
 		}
 
+		/// <summary>Posted rows update the loaded rows with their key, or are added; Save deletes the loaded rows the post no longer holds.</summary>
 		private void Merge(SQLTableInfo info, UpdateMode mode)
 		{
 			DataTable posted = PostDataSet.Tables[info.TableName], table = Tables[info.TableName];
 			if (posted == null || table == null) return;
+			List<DataRow> kept = new List<DataRow>();
 			foreach (DataRow postRow in posted.Rows)
 			{
-				bool deleted = postRow.RowState == DataRowState.Deleted;
 				DataRow row = null;
 				foreach (DataRow candidate in table.Rows)
 				{
 					if (candidate.RowState == DataRowState.Deleted) continue;
 					bool same = true;
 					foreach (string key in info.Keys)
-						same &= posted.Columns.Contains(key) && candidate[key].ToString() ==
-							postRow[key, deleted ? DataRowVersion.Original : DataRowVersion.Current].ToString();
+						same &= posted.Columns.Contains(key) && candidate[key].ToString() == postRow[key].ToString();
 					if (same) { row = candidate; break; }
 				}
-				if (deleted)
-				{
-					if (row != null && mode == UpdateMode.Save) row.Delete();
-				}
-				else if (row == null)
+				if (row == null)
 				{
 					row = table.NewRow();
 					CopyPosted(postRow, row);
@@ -327,7 +322,11 @@ namespace Elderel.Library2.Data
 				}
 				else if (mode != UpdateMode.InsertOnly)
 					CopyPosted(postRow, row);
+				kept.Add(row);
 			}
+			if (mode == UpdateMode.Save)
+				foreach (DataRow row in table.Select("", "", DataViewRowState.Unchanged | DataViewRowState.ModifiedCurrent))
+					if (!kept.Contains(row)) row.Delete();
 		}
 
 		private static void CopyPosted(DataRow postRow, DataRow row)
@@ -350,7 +349,6 @@ namespace Elderel.Library2.Data
 				table.Rows.Clear();
 				foreach (DataRow postRow in posted.Rows)
 				{
-					if (postRow.RowState == DataRowState.Deleted) continue;
 					DataRow row = table.NewRow();
 					try { CopyPosted(postRow, row); } catch (ArgumentException) { }
 					table.Rows.Add(row);

@@ -214,7 +214,7 @@ namespace Elderel.Model2.Stock2
 		{
 			DataTable lines = PostDataSet.Tables[TableName];
 			for (int i = 0; i < lines.Rows.Count; i++)
-				if (i != position && lines.Rows[i].RowState != DataRowState.Deleted && value.Trim().Length > 0
+				if (i != position && value.Trim().Length > 0
 					&& lines.Rows[i][FieldName].ToString().Trim() == value.Trim())
 					return false;
 			return true;
