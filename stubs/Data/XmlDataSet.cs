@@ -195,7 +195,8 @@ namespace Elderel.Library2.Data
 			}
 		}
 
-		internal void SetPageInfo(string name, object value)
+		/// <summary>A value of the one-row PAGE_INFO table that the views read.</summary>
+		public void SetPageInfo(string name, object value)
 		{
 			DataTable info = Tables["PAGE_INFO"] ?? Tables.Add("PAGE_INFO");
 			if (info.Rows.Count == 0) info.Rows.Add(info.NewRow());
