@@ -36,10 +36,16 @@ namespace Spares.Tests
 			HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1/Library/Page.aspx", query), new HttpResponse(new StringWriter()));
 		}
 
+		/// <summary>The user as the sign-in page keeps it: the user and the user's organisation.</summary>
+		public static UserInfo SignedIn(int user)
+		{
+			return new UserInfo(user, Convert.ToInt32(Scalar("SELECT USER_ORG_ID FROM UR_USERS WHERE USER_ID = " + user)));
+		}
+
 		public static T Open<T>(int user, string query = "") where T : XmlDataSet, new()
 		{
 			Request(query);
-			return new T { Info = new UserInfo(user, Convert.ToInt32(Scalar("SELECT USER_ORG_ID FROM UR_USERS WHERE USER_ID = " + user))) };
+			return new T { Info = SignedIn(user) };
 		}
 
 		public static NameValueCollection Form(params string[] fields)
@@ -55,7 +61,7 @@ namespace Spares.Tests
 			Request("Source=" + alias + "&" + query);
 			try
 			{
-				Registry.CreatePage(alias, null).Run(new UserInfo(user, Convert.ToInt32(Scalar("SELECT USER_ORG_ID FROM UR_USERS WHERE USER_ID = " + user))));
+				Registry.CreatePage(alias, null).Run(SignedIn(user));
 			}
 			catch (ThreadAbortException)
 			{
