@@ -128,10 +128,11 @@ namespace Elderel.AlviZo.Data
 					if (e.Status == UpdateKind.Insert)
 					{
                         // Each new line gets its own ID and the posted master ID. It starts with
-                        // nothing issued, nothing supplemented, and a balance equal to the
-                        // requested quantity.
+                        // nothing issued, nothing supplemented, and a balance and a quantity still
+                        // to issue equal to the requested quantity, like an applicant's line.
                         e.Row["ABD_ID"] = UniIdProc.Execute(this.DbConnection, "ST_APPLY_BILL_DETAIL");
 						e.Row["ABD_AB_ID"] = fMasterID; 
+						e.Row["ABD_NUM2"] = e.Row["ABD_NUM"]; //待发数为申请数
 						e.Row["ABD_NUM3"] = 0;//发放数为0
 						e.Row["ABD_NUM4"] = e.Row["ABD_NUM"]; //结余数为申请数
 						e.Row["ABD_NUM5"] = 0; //补充数为0

@@ -260,6 +260,7 @@ namespace Elderel.AlviZo.Data
 							
 							break;
 						case UpdateKind.Update:
+							if (PostDataSet == null) break; //发送单据时不是表单提交,明细保留原价格和数量
 							e.Row[ "ABD_PRICE" ]= GetPrice(e.Row["ABD_INVOICE_NO"]);
 							e.Row["ABD_NUM2"] = e.Row["ABD_NUM"];
 							e.Row["ABD_NUM3"] = 0;

@@ -35,7 +35,7 @@ namespace Spares.Tests
 			string id = Apply<ApplySparesCenterDataSet>(Center, "P001", "压缩机", 120, 2);
 			RunPage("ApplySparesSend", Center, "ID=" + id + "&RetURL=/list.aspx");
 			Assert.Equal("在总部", Scalar("SELECT AB_STATUS FROM ST_APPLY_BILL WHERE AB_ID = " + id));
-			Assert.Equal(2, Number("SELECT ABD_SEND_NUM FROM ST_APPLY_BILL_DETAIL WHERE ABD_AB_ID = " + id));
+			Assert.Equal(2, Number("SELECT ABD_SEND_NUM FROM ST_APPLY_BILL_DETAIL WHERE ABD_PRICE = 120 AND ABD_SUM = 240 AND ABD_NUM2 = 2 AND ABD_AB_ID = " + id));
 			Assert.StartsWith("SQZX01", Scalar("SELECT AB_ORDER_ID FROM ST_APPLY_BILL WHERE AB_ID = " + id).ToString());
 		}
 
@@ -109,8 +109,9 @@ namespace Spares.Tests
 		public void LinesRefuseMissingQuantityDuplicateAndReplacedParts()
 		{
 			ApplySparesCenterDataSet ds = Open<ApplySparesCenterDataSet>(Center);
-			Assert.False(ds.Post(PageStyle.Insert, Form("ST_APPLY_BILL.AB_ID.0", "0",
+			Assert.False(ds.Post(PageStyle.Insert, Form("ST_APPLY_BILL.AB_ID.0", "0", "ST_APPLY_BILL.AB_NOTE.0", "refused once",
 				"ST_APPLY_BILL_DETAIL.ABD_ID.0", "", "ST_APPLY_BILL_DETAIL.ABD_INVOICE_NO.0", "P002", "ST_APPLY_BILL_DETAIL.ABD_NUM.0", "1",
+				"ST_APPLY_BILL_DETAIL.hdABD_INVOICE_NO.0", "P002", "ST_APPLY_BILL_DETAIL.FT_PRICE3.0", "25",
 				"ST_APPLY_BILL_DETAIL.ABD_ID.1", "", "ST_APPLY_BILL_DETAIL.ABD_INVOICE_NO.1", "P002", "ST_APPLY_BILL_DETAIL.ABD_NUM.1", "2",
 				"ST_APPLY_BILL_DETAIL.ABD_ID.2", "", "ST_APPLY_BILL_DETAIL.ABD_INVOICE_NO.2", "P009", "ST_APPLY_BILL_DETAIL.ABD_NUM.2", "1.5",
 				"ST_APPLY_BILL_DETAIL.ABD_ID.3", "", "ST_APPLY_BILL_DETAIL.ABD_INVOICE_NO.3", "", "ST_APPLY_BILL_DETAIL.ABD_NUM.3", "1")));
@@ -119,6 +120,29 @@ namespace Spares.Tests
 			Assert.Contains(ds.ErrorObjects, e => e.Position == 2 && e.ErrorMessage == "数量必须是整数");
 			Assert.Contains(ds.ErrorObjects, e => e.Position == 3 && e.ErrorMessage == "配件编码不能为空");
 			Assert.Equal(6, ds.Tables["ERROR_OBJECT"].Rows.Count);
+
+			// The form comes back with every line and its price; the user drops lines 2 and 4, picks P003 on line 3 and sends again.
+			Assert.Equal(Number("SELECT ML_LIMIT FROM ST_MONEY_LIMIT WHERE ML_SHOP_ID = 2"), ds.Tables["ST_APPLY_BILL"].Rows[0]["AB_LIMIT"]);
+			System.Collections.Specialized.NameValueCollection form = Form("ST_APPLY_BILL.AB_ID.0", ds.Tables["ST_APPLY_BILL"].Rows[0]["AB_ID"].ToString(),
+				"ST_APPLY_BILL.AB_NOTE.0", ds.Tables["ST_APPLY_BILL"].Rows[0]["AB_NOTE"].ToString());
+			DataTable lines = ds.Tables["ST_APPLY_BILL_DETAIL"];
+			Assert.Equal(4, lines.Rows.Count);
+			for (int i = 0; i < lines.Rows.Count; i++)
+				foreach (string field in new[] { "ABD_ID", "ABD_INVOICE_NO", "ABD_INVOICE_NAME", "ABD_NUM", "FT_PRICE3" })
+					form.Add("ST_APPLY_BILL_DETAIL." + field + "." + i, lines.Rows[i][field].ToString());
+			for (int i = 0; i < lines.Rows.Count; i++)
+				form.Add("ST_APPLY_BILL_DETAIL.hdABD_INVOICE_NO." + i, lines.Rows[i]["ABD_INVOICE_NO"].ToString());
+			form.Set("ST_APPLY_BILL_DETAIL.ABD_NUM.1", "0");
+			form.Set("ST_APPLY_BILL_DETAIL.ABD_NUM.3", "0");
+			form.Set("ST_APPLY_BILL_DETAIL.ABD_INVOICE_NO.2", "P003");
+			form.Set("ST_APPLY_BILL_DETAIL.hdABD_INVOICE_NO.2", "P003");
+			form.Set("ST_APPLY_BILL_DETAIL.ABD_INVOICE_NAME.2", "电机");
+			form.Set("ST_APPLY_BILL_DETAIL.FT_PRICE3.2", "60");
+			form.Set("ST_APPLY_BILL_DETAIL.ABD_NUM.2", "2");
+			ds = Open<ApplySparesCenterDataSet>(Center);
+			Assert.True(ds.Post(PageStyle.Insert, form));
+			Assert.Equal("P002:25:25,P003:60:120", Scalar("SELECT string_agg(ABD_INVOICE_NO || ':' || ABD_PRICE || ':' || ABD_SUM, ',' ORDER BY ABD_INVOICE_NO) FROM ST_APPLY_BILL_DETAIL " +
+				"WHERE ABD_AB_ID = (SELECT MAX(AB_ID) FROM ST_APPLY_BILL WHERE AB_NOTE = 'refused once')"));
 		}
 
 		[Fact]

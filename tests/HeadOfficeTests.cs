@@ -170,15 +170,14 @@ namespace Spares.Tests
 				"ST_APPLY_BILL_DETAIL.ABD_INVOICE_NO.0", "P003", "ST_APPLY_BILL_DETAIL.ABD_INVOICE_NAME.0", "电机", "ST_APPLY_BILL_DETAIL.ABD_NUM.0", "4")));
 			Assert.Equal(4, Number("SELECT ABD_NUM4 FROM ST_APPLY_BILL_DETAIL WHERE ABD_INVOICE_NO = 'P003' AND ABD_AB_ID = " + id));
 
-			string other = Pending("P002", "门封条", 25, 1);
-			RunPage("ConfirmCreateOrderBillPage", Head, "ID=" + other);
-			Assert.Equal("已发放", Scalar("SELECT AB_STATUS FROM ST_APPLY_BILL WHERE AB_ID = " + other));
-			Assert.Equal(1, Number("SELECT ABD_PRINT_NUM FROM ST_ORDER_BILL_DETAIL WHERE ABD_AB_ID = " + SlipOf(other)));
-			Assert.Equal("", SlipOf(id));
+			RunPage("ConfirmCreateOrderBillPage", Head, "ID=" + id);
+			Assert.Equal("已发放", Scalar("SELECT AB_STATUS FROM ST_APPLY_BILL WHERE AB_ID = " + id));
+			Assert.Equal(4, Number("SELECT O.ABD_PRINT_NUM FROM ST_ORDER_BILL_DETAIL O JOIN ST_APPLY_BILL_DETAIL A ON O.ABD_APPLY_ID = A.ABD_ID WHERE A.ABD_INVOICE_NO = 'P003' AND A.ABD_AB_ID = " + id));
 
-			Assert.Equal("/Library/WebListPage.aspx?Source=ApplyBillInHead", RunPage("FinishBillPage", Head, "ID=" + id));
-			Assert.Equal("已发放", Scalar("SELECT AB_STATUS FROM ST_APPLY_BILL_HISTORY WHERE AB_ID = " + id));
-			Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM ST_APPLY_DETAIL_LOG JOIN ST_APPLY_BILL_DETAIL_HISTORY ON ABD_ID = LOG_ABD_ID WHERE LOG_OPR = '撤销' AND ABD_AB_ID = " + id));
+			string other = Pending("P002", "门封条", 25, 1);
+			Assert.Equal("/Library/WebListPage.aspx?Source=ApplyBillInHead", RunPage("FinishBillPage", Head, "ID=" + other));
+			Assert.Equal("已发放", Scalar("SELECT AB_STATUS FROM ST_APPLY_BILL_HISTORY WHERE AB_ID = " + other));
+			Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM ST_APPLY_DETAIL_LOG JOIN ST_APPLY_BILL_DETAIL_HISTORY ON ABD_ID = LOG_ABD_ID WHERE LOG_OPR = '撤销' AND ABD_AB_ID = " + other));
 		}
 
 		[Fact]

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Data;
+using System.Linq;
 using System.Resources;
 using System.Web;
 using Elderel.Library2.Config;
@@ -257,8 +258,7 @@ namespace Elderel.Library2.Data
 			}
 			if (ErrorObjects.Count > 0)
 			{
-				ShowPosted();
-				LoadCodeTables();
+				ShowPosted(style);
 				return false;
 			}
 			foreach (SQLTableInfo info in TableInfoCollection)
@@ -340,19 +340,43 @@ namespace Elderel.Library2.Data
 				}
 		}
 
-		/// <summary>After a refused post: the posted rows stand in the loaded tables so that the form shows them again.</summary>
-		private void ShowPosted()
+		/// <summary>
+		/// After a refused post: the form as its GET page shows it, each posted row laid over its row (the one with
+		/// its key, else the new row at its place, else a new one), with the posted fields the tables lack.
+		/// </summary>
+		private void ShowPosted(PageStyle style)
 		{
+			XmlDataSet shown = (XmlDataSet)Activator.CreateInstance(GetType());
+			shown.Info = Info;
+			shown.FillEdit(style, style == PageStyle.Insert ? null : PostDataSet.Tables[TableName].Rows[0][TableInfo.Keys[0]].ToString());
+			foreach (DataTable table in Tables.Cast<DataTable>().ToList())
+				if (table.TableName != "PAGE_INFO") Tables.Remove(table);
+			foreach (DataTable table in shown.Tables.Cast<DataTable>().ToList())
+			{
+				shown.Tables.Remove(table);
+				Tables.Add(table);
+			}
 			foreach (DataTable posted in PostDataSet.Tables)
 			{
 				DataTable table = Tables[posted.TableName];
 				if (table == null) continue;
-				table.Rows.Clear();
-				foreach (DataRow postRow in posted.Rows)
+				string[] keys = new string[0];
+				foreach (SQLTableInfo info in TableInfoCollection)
+					if (info.TableName == posted.TableName) keys = info.Keys;
+				for (int i = 0; i < posted.Rows.Count; i++)
 				{
-					DataRow row = table.NewRow();
-					try { CopyPosted(postRow, row); } catch (ArgumentException) { }
-					table.Rows.Add(row);
+					DataRow postRow = posted.Rows[i];
+					Func<DataRow, bool> same = r => keys.Length > 0 && keys.All(k => table.Columns.Contains(k) && posted.Columns.Contains(k) && r[k].ToString() == postRow[k].ToString());
+					DataRow row = table.Rows.Cast<DataRow>().FirstOrDefault(same);
+					if (row == null && i < table.Rows.Count && keys.All(k => !table.Columns.Contains(k) || table.Rows[i][k].ToString() == ""))
+						row = table.Rows[i];
+					if (row == null) table.Rows.Add(row = table.NewRow());
+					foreach (DataColumn column in posted.Columns)
+					{
+						if (!table.Columns.Contains(column.ColumnName)) table.Columns.Add(column.ColumnName);
+						string value = postRow[column].ToString();
+						try { row[column.ColumnName] = value.Length == 0 ? (object)DBNull.Value : value; } catch (ArgumentException) { }
+					}
 				}
 			}
 			DataTable errors = DataSetUtil.CreateDataTable("ERROR_OBJECT", "TABLE_NAME", "FIELD_NAME", "ERROR_MESSAGE", "POSITION");
