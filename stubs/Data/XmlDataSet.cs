@@ -306,15 +306,7 @@ namespace Elderel.Library2.Data
 			List<DataRow> kept = new List<DataRow>();
 			foreach (DataRow postRow in posted.Rows)
 			{
-				DataRow row = null;
-				foreach (DataRow candidate in table.Rows)
-				{
-					if (candidate.RowState == DataRowState.Deleted) continue;
-					bool same = true;
-					foreach (string key in info.Keys)
-						same &= posted.Columns.Contains(key) && candidate[key].ToString() == postRow[key].ToString();
-					if (same) { row = candidate; break; }
-				}
+				DataRow row = RowWithKeys(table, info.Keys, postRow);
 				if (row == null)
 				{
 					row = table.NewRow();
@@ -328,6 +320,13 @@ namespace Elderel.Library2.Data
 			if (mode == UpdateMode.Save)
 				foreach (DataRow row in table.Select("", "", DataViewRowState.Unchanged | DataViewRowState.ModifiedCurrent))
 					if (!kept.Contains(row)) row.Delete();
+		}
+
+		/// <summary>The first live row of table whose key fields hold the posted row's values.</summary>
+		private static DataRow RowWithKeys(DataTable table, string[] keys, DataRow postRow)
+		{
+			return table.Rows.Cast<DataRow>().FirstOrDefault(candidate => candidate.RowState != DataRowState.Deleted &&
+				keys.All(k => postRow.Table.Columns.Contains(k) && table.Columns.Contains(k) && candidate[k].ToString() == postRow[k].ToString()));
 		}
 
 		private static void CopyPosted(DataRow postRow, DataRow row)
@@ -363,17 +362,16 @@ namespace Elderel.Library2.Data
 				string[] keys = new string[0];
 				foreach (SQLTableInfo info in TableInfoCollection)
 					if (info.TableName == posted.TableName) keys = info.Keys;
+				foreach (DataColumn column in posted.Columns)
+					if (!table.Columns.Contains(column.ColumnName)) table.Columns.Add(column.ColumnName);
 				for (int i = 0; i < posted.Rows.Count; i++)
 				{
-					DataRow postRow = posted.Rows[i];
-					Func<DataRow, bool> same = r => keys.Length > 0 && keys.All(k => table.Columns.Contains(k) && posted.Columns.Contains(k) && r[k].ToString() == postRow[k].ToString());
-					DataRow row = table.Rows.Cast<DataRow>().FirstOrDefault(same);
+					DataRow postRow = posted.Rows[i], row = keys.Length > 0 ? RowWithKeys(table, keys, postRow) : null;
 					if (row == null && i < table.Rows.Count && keys.All(k => !table.Columns.Contains(k) || table.Rows[i][k].ToString() == ""))
 						row = table.Rows[i];
 					if (row == null) table.Rows.Add(row = table.NewRow());
 					foreach (DataColumn column in posted.Columns)
 					{
-						if (!table.Columns.Contains(column.ColumnName)) table.Columns.Add(column.ColumnName);
 						string value = postRow[column].ToString();
 						try { row[column.ColumnName] = value.Length == 0 ? (object)DBNull.Value : value; } catch (ArgumentException) { }
 					}
