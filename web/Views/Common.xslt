@@ -2,7 +2,7 @@
 <!--
   Markup shared by every view. A view imports it, sets $title and writes the template "body".
   Columns are given as "FIELD|label|kind|code;" items. Kinds: '' shows the value (by CODE_NAME from the
-  table "code", else from a table named after the field), 't' text input, 'h' hidden input, 's' select
+  table "code", else from a table named after the field, save the part code ABD_INVOICE_NO), 't' text input, 'h' hidden input, 's' select
   from the table "code", 'p' part input that runs the part look-up, 'hd' hidden copy of ABD_INVOICE_NO,
   'hs' hidden input that is also shown. Inputs are named TABLE.FIELD.ROW.
 -->
@@ -117,7 +117,7 @@
         </select>
       </xsl:when>
       <xsl:otherwise>
-        <xsl:variable name="named" select="/*/*[name() = $code or ($code = '' and name() = $f)][string(CODE_VALUE) = $v]/CODE_NAME"/>
+        <xsl:variable name="named" select="/*/*[name() = $code or ($code = '' and name() = $f and $f != 'ABD_INVOICE_NO')][string(CODE_VALUE) = $v]/CODE_NAME"/>
         <xsl:choose>
           <xsl:when test="$named"><xsl:value-of select="$named"/></xsl:when>
           <xsl:when test="string-length($v) &gt; 18 and substring($v, 11, 1) = 'T'"><xsl:value-of select="concat(substring($v, 1, 10), ' ', substring($v, 12, 5))"/></xsl:when>
