@@ -18,9 +18,10 @@ INSERT INTO SYS_FITTINGS VALUES
   ('P002', '门封条', '02', 'A1', 20, 22, 25, '', 1, NULL),
   ('P003', '电机', '01', 'B1', 50, 55, 60, '', 2, NULL),
   ('P004', '排水泵', '01', 'B1', 30, 33, 35, '', 3, NULL),
-  ('P009', '旧压缩机', '01', 'A1', 90, 95, 100, '', 1, 'P001');
+  ('P009', '旧压缩机', '01', 'A1', 90, 95, 100, '', 1, 'P001'),
+  ('P005', '温控器', '01', NULL, 10, 11, 12, '', 3, NULL);
 
-INSERT INTO ST_STOCK_TRACK_HEAD VALUES (1, 'P001', 100), (1, 'P002', 5), (1, 'P003', 40), (1, 'P004', 0);
+INSERT INTO ST_STOCK_TRACK_HEAD VALUES (1, 'P001', 100), (1, 'P002', 5), (1, 'P003', 40), (1, 'P004', 0), (1, 'P005', 20);
 INSERT INTO ST_STOCK_TRACK_CENTER_NEW VALUES (2, 'P001', 3);
 INSERT INTO ST_STOCK_TRACK_CENTER_OLD VALUES (2, 'P001', 10);
 INSERT INTO ST_STOCK_TRACK_SHOP_OLD VALUES (3, 'P002', 10);

@@ -148,18 +148,21 @@ namespace Elderel.AlviZo.Data
 		{
 			// This flag is a static field of OrderBillInHeadDataSet, so it is shared by every
 			// request in the application domain. While it is set, issuing and force-closing
-			// both refuse to start, and a refused call leaves it to its holder.
-			if (OrderBillInHeadDataSet.fIsCreating)
+			// both refuse to start, and a refused call leaves it to its holder. It is tested and
+			// set under the lock, so no two requests both find it clear.
+			lock (OrderBillInHeadDataSet.fCreatingLock)
 			{
-				ErrorPageException ep = new ErrorPageException();
-				ep.ErrorTitle = "并发操作";
-				ep.ErrorBody = "已经有人在打印，请稍等。";
-				throw ep;
+				if (OrderBillInHeadDataSet.fIsCreating)
+				{
+					ErrorPageException ep = new ErrorPageException();
+					ep.ErrorTitle = "并发操作";
+					ep.ErrorBody = "已经有人在打印，请稍等。";
+					throw ep;
+				}
+				OrderBillInHeadDataSet.fIsCreating = true;
 			}
 			try
 			{
-				OrderBillInHeadDataSet.fIsCreating = true;
-
 				//申请单记录集
 				TableInfo.SetKeyValueAndFill(this.DbConnection, id, this);
 				DataRow drApply = this.Tables[this.TableName].Rows[0];
@@ -260,7 +263,7 @@ namespace Elderel.AlviZo.Data
 						orderRow["AB_CREATE_DATE"] = DateTime.Now;
 						orderRow["AB_CREATE_ID"] = this.Info.UserID;
 						orderRow["AB_STATUS"] = "打印";
-						orderRow["AB_BGY"] = row["FT_POSITION"];
+						orderRow["AB_BGY"] = row["FT_POSITION"].ToString();
 						orderRow.EndEdit();
 						Tables[orderInfo.TableName].Rows.Add(orderRow);
 					}
@@ -400,17 +403,19 @@ namespace Elderel.AlviZo.Data
 		/// </summary>
 		public void FinishBill(string id)
 		{
-			if (OrderBillInHeadDataSet.fIsCreating)
+			lock (OrderBillInHeadDataSet.fCreatingLock)
 			{
-				ErrorPageException ep = new ErrorPageException();
-				ep.ErrorTitle = "并发操作";
-				ep.ErrorBody = "已经有人在打印，请稍等。";
-				throw ep;
+				if (OrderBillInHeadDataSet.fIsCreating)
+				{
+					ErrorPageException ep = new ErrorPageException();
+					ep.ErrorTitle = "并发操作";
+					ep.ErrorBody = "已经有人在打印，请稍等。";
+					throw ep;
+				}
+				OrderBillInHeadDataSet.fIsCreating = true;
 			}
 			try
 			{
-				OrderBillInHeadDataSet.fIsCreating = true;
-
 				//申请单记录集
 				TableInfo.SetKeyValueAndFill(this.DbConnection, id, this);
 				DataRow drApply = Tables[this.TableName].Rows[0];

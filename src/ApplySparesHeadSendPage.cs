@@ -40,8 +40,8 @@ namespace Elderel.AlviZo.Data
 			SetData();
 			// The send has already run here, so a missing or rejected RetURL still leaves the bill
 			// sent to head office.
-			string retUrl = Request.QueryString["RetURL"].ToString();
-			if(!IsLocalUrl(retUrl))
+			string retUrl = Request.QueryString["RetURL"];
+			if(retUrl == null || !IsLocalUrl(retUrl))
 			{
 				ErrorPageException errEx = new ErrorPageException();
 				errEx.ErrorTitle = "数据错误";

@@ -40,9 +40,9 @@ namespace Elderel.AlviZo.Data
 		protected override void ProcessPage()
 		{
 			SetData ();
-			// Throws if RetURL is missing, and the bill has already been sent by then.
-			string retUrl = Request.QueryString["RetURL"].ToString();
-			if(!IsLocalUrl(retUrl))
+			// A missing or bad RetURL shows an error, and the bill has already been sent by then.
+			string retUrl = Request.QueryString["RetURL"];
+			if(retUrl == null || !IsLocalUrl(retUrl))
 			{
 				ErrorPageException errEx = new ErrorPageException();
 				errEx.ErrorTitle = "数据错误";

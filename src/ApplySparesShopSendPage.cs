@@ -42,10 +42,10 @@ namespace Elderel.AlviZo.Data
 		protected override void ProcessPage()
 		{
 			SetData ();
-			// The bill has already been sent when RetURL is checked, so a bad return address shows
-			// an error after the send.
-			string retUrl = Request.QueryString["RetURL"].ToString();
-			if(!IsLocalUrl(retUrl))
+			// The bill has already been sent when RetURL is checked, so a missing or bad return
+			// address shows an error after the send.
+			string retUrl = Request.QueryString["RetURL"];
+			if(retUrl == null || !IsLocalUrl(retUrl))
 			{
 				ErrorPageException errEx = new ErrorPageException();
 				errEx.ErrorTitle = "数据错误";
@@ -106,10 +106,10 @@ namespace Elderel.AlviZo.Data
 		protected override void ProcessPage()
 		{
 			SetData ();
-			// The bill has already been sent when RetURL is checked, so a bad return address shows
-			// an error after the send.
-			string retUrl = Request.QueryString["RetURL"].ToString();
-			if(!IsLocalUrl(retUrl))
+			// The bill has already been sent when RetURL is checked, so a missing or bad return
+			// address shows an error after the send.
+			string retUrl = Request.QueryString["RetURL"];
+			if(retUrl == null || !IsLocalUrl(retUrl))
 			{
 				ErrorPageException errEx = new ErrorPageException();
 				errEx.ErrorTitle = "数据错误";

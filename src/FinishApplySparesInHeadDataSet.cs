@@ -57,19 +57,23 @@ namespace Elderel.AlviZo.Data
 			ErrorPageException ErrorPageEx;
 			// Shares OrderBillInHeadDataSet's static busy flag, so a force-close and
 			// order-bill creation can never run at once in this process; the second caller
-			// gets an error page instead of waiting, and leaves the flag to its holder.
-			if (OrderBillInHeadDataSet.fIsCreating)
+			// gets an error page instead of waiting, and leaves the flag to its holder. The flag is
+			// tested and set under the lock, so no two requests both find it clear.
+			lock (OrderBillInHeadDataSet.fCreatingLock)
 			{
-				ErrorPageEx = new ErrorPageException();
-				ErrorPageEx.ErrorTitle = "并发操作";
-				ErrorPageEx.ErrorBody = "已经有人在打印，请稍等。";
-				throw ErrorPageEx;
+				if (OrderBillInHeadDataSet.fIsCreating)
+				{
+					ErrorPageEx = new ErrorPageException();
+					ErrorPageEx.ErrorTitle = "并发操作";
+					ErrorPageEx.ErrorBody = "已经有人在打印，请稍等。";
+					throw ErrorPageEx;
+				}
+				OrderBillInHeadDataSet.fIsCreating = true;
 			}
 			try
 			{
-				// Set only after the busy check; the finally block clears it even when this method
-				// throws.
-				OrderBillInHeadDataSet.fIsCreating = true;
+				// The flag was set after the busy check; the finally block clears it even when this
+				// method throws.
 				//配件申请单
 				System.Data.DataRow applyBillDataRow = Tables[TableName].Rows[0];
 				applyBillDataRow["AB_NOTE"] = postDataSet.Tables[TableName].Rows[0]["AB_NOTE"];

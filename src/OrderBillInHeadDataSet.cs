@@ -50,6 +50,11 @@ namespace Elderel.AlviZo.Data
         /// </summary>
         public static bool fIsCreating;
 
+        /// <summary>
+        /// Held while fIsCreating is tested and set, so that no two requests both find it clear.
+        /// </summary>
+        public static readonly object fCreatingLock = new object();
+
         public OrderBillInHeadDataSet()
         {
             TableName = "ST_ORDER_BILL";
@@ -178,18 +183,22 @@ namespace Elderel.AlviZo.Data
         public void CreateOrderBill()
         {
             FunctionRight.CheckSubFunction("06", "187");
-            // Reject a second creation while one runs; the flag is reset in the outer finally,
-            // even on the early return below.
-            if (fIsCreating)
+            // Reject a second creation while one runs; the flag is tested and set under the lock,
+            // so two requests can't both pass, and it is reset in the outer finally, even on the
+            // early return below.
+            lock (fCreatingLock)
             {
-                ErrorPageException ex = new ErrorPageException();
-                ex.ErrorTitle = "并发操作";
-                ex.ErrorBody = "已经有人在打印，请稍等。";
-                throw ex;
+                if (fIsCreating)
+                {
+                    ErrorPageException ex = new ErrorPageException();
+                    ex.ErrorTitle = "并发操作";
+                    ex.ErrorBody = "已经有人在打印，请稍等。";
+                    throw ex;
+                }
+                fIsCreating = true;
             }
             try
             {
-                fIsCreating = true;
                 SQLTableInfo tableInfoAB = new SQLTableInfo("*", "AB_ID", "ST_APPLY_BILL", this);
                 SQLTableInfo tableInfoABD = new SQLTableInfo("*", "ABD_ID", "ST_APPLY_BILL_DETAIL", this);
                 SQLTableInfo tableInfoOBD = new SQLTableInfo("*", "ABD_ID", "ST_ORDER_BILL_DETAIL", this);
@@ -275,8 +284,9 @@ namespace Elderel.AlviZo.Data
                         rowABD["ABD_NUM2"] = rowABD["ABD_NUM4"];
                         // ABD_NUM3 holds the running issued total; empty counts as 0.
                         rowABD["ABD_NUM3"] = (rowABD["ABD_NUM3"].ToString() == "" ? 0 : double.Parse(rowABD["ABD_NUM3"].ToString())) + realNum;
-                        // FT_POSITION comes from a left join, so a part with no position gives an
-                        // empty key and all such lines share one slip.
+                        // FT_POSITION comes from a left join, so a part with no position or no
+                        // fitting record gives an empty key, kept as the slip's AB_BGY, and all
+                        // such lines share one slip.
                         DataRow rowOB = Tables[TableName].Rows.Find(rowABD["FT_POSITION"].ToString());
                         if (rowOB == null)
                         {
@@ -288,7 +298,7 @@ namespace Elderel.AlviZo.Data
                             rowOB["AB_CREATE_DATE"] = DateTime.Now;
                             rowOB["AB_CREATE_ID"] = Info.UserID;
                             rowOB["AB_STATUS"] = "打印";
-                            rowOB["AB_BGY"] = rowABD["FT_POSITION"];
+                            rowOB["AB_BGY"] = rowABD["FT_POSITION"].ToString();
                             rowOB.EndEdit();
                             Tables[TableName].Rows.Add(rowOB);
                         }

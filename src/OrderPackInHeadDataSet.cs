@@ -124,8 +124,8 @@ namespace Elderel.AlviZo.Data
 			base.FillUpdateTables (updateData);
 
 			// The receiver is taken from the first line with a nonzero pack quantity; the code
-			// assumes all packed lines in one box go to that same shop, and stays null if nothing
-			// was packed.
+			// assumes all packed lines in one box go to that same shop. If nothing was packed there
+			// is no receiver, and the form comes back with an error.
 			string receiveShop = null;
 			foreach(DataRow row in updateData.Tables["ST_ORDER_BILL_DETAIL"].Rows)
 				if(row["ABD_SEND_NUM"].ToString() != "0")
@@ -133,6 +133,11 @@ namespace Elderel.AlviZo.Data
 					receiveShop = row["ABD_RECEIVE_COM"].ToString();
 					break;
 				}
+			if(receiveShop == null)
+			{
+				ErrorObjects.Add(new BaseErrorObject("ST_ORDER_BILL_DETAIL", "ABD_SEND_NUM", "打包数量不能全部为0", 0));
+				return;
+			}
 			
 			DataRow order = Tables[TableName].Rows[0];
 			SQLTableInfo detailInfo = new SQLTableInfo("*","ABD_ID","ST_ORDER_BILL_DETAIL",this);

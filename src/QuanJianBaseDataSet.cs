@@ -42,9 +42,10 @@ namespace Elderel.AlviZo.Data
 
 		protected override void SetRightProperties(DataRightEventArgs e)
 		{
-			// Only the view is limited to rows whose receiving shop the user may see; every other
+			// The view the list reads, and the detail table the update page and its post read the
+			// view into, are limited to rows whose receiving shop the user may see; every other
 			// table passes unchecked.
-			if (e.TableName == "V_QUEJIAN")
+			if (e.TableName == "V_QUEJIAN" || e.TableName == TableName)
 			{
 				e.RightType = "com";
 				e.OwnerField = "AB_RECEIVE_SHOP";
@@ -79,10 +80,12 @@ namespace Elderel.AlviZo.Data
 
 		protected override void FillUpdateTables(DataSet updateSet)
 		{
-			// Reloads only the posted lines, with their IDs quoted and joined by commas; with no
-			// rows the IN list is empty.
+			// Reloads only the posted lines, with their IDs quoted and joined by commas, from the
+			// view the update page reads, so that the receiving-shop right limits them too; with no
+			// posted rows there is nothing to reload.
+			if (updateSet.Tables["ST_APPLY_BILL_DETAIL"] == null || updateSet.Tables["ST_APPLY_BILL_DETAIL"].Rows.Count == 0) return;
 			string applyDetailIds = DataSetUtil.CopyFieldToString(updateSet.Tables["ST_APPLY_BILL_DETAIL"],"ABD_ID",',', '\'');
-			TableInfo.FillData(this,DbConnection,string.Format(" WHERE ABD_ID IN ({0})",applyDetailIds));			
+			BrowseInfo.ChangeSql("SELECT * FROM V_QUEJIAN" + string.Format(" WHERE ABD_ID IN ({0})",applyDetailIds),"ST_APPLY_BILL_DETAIL",DbConnection,this);
 		}
 		protected override void SetUpdateMode(SQLTableInfo info, ref UpdateMode mode)
 		{

@@ -277,13 +277,17 @@ namespace Elderel.AlviZo.Data
                 base.OtherInfos.Add(detailApplyInfo);
 				stKeys = DataSetUtil.CopyFieldToString(this.Tables[detailApplyInfo.TableName],"ABD_AB_ID",',','\'');
 				SQLTableInfo applyInfo = new SQLTableInfo("*","AB_ID","ST_APPLY_BILL",this);
-				applyInfo.ChangeSql("SELECT * FROM ST_APPLY_BILL WHERE AB_ID IN ({0})".Replace("{0}",stKeys),"ST_APPLY_BILL",this.DbConnection,this);
+				// When none of the apply lines is left (their applications are archived), NULL keeps
+				// the IN list valid and loads no application.
+				applyInfo.ChangeSql("SELECT * FROM ST_APPLY_BILL WHERE AB_ID IN ({0})".Replace("{0}",stKeys == "" ? "NULL" : stKeys),"ST_APPLY_BILL",this.DbConnection,this);
 				foreach(DataRow dr1 in this.Tables[this.DetailInfo.TableName].Rows)
 				{
 					DataRow adr = this.Tables[detailApplyInfo.TableName].Rows.Find(dr1["ABD_APPLY_ID"].ToString());
 					// ABD_NUM5 accumulates received quantity, e.g. 3 already received plus 2 now
-					// gives 5.
-					adr["ABD_NUM5"] = double.Parse(adr["ABD_NUM5"].ToString()) + double.Parse(dr1["ABD_NUM"].ToString());
+					// gives 5. A line whose apply line is no longer there (archived) is still
+					// stocked in, with no apply line to update.
+					if(adr != null)
+						adr["ABD_NUM5"] = double.Parse(adr["ABD_NUM5"].ToString()) + double.Parse(dr1["ABD_NUM"].ToString());
 				}
 			}
 		}

@@ -20,11 +20,12 @@ namespace Spares.Tests
 		public void CreateOrderBillMakesSlipsPerPositionReservesStockAndLogsShortage()
 		{
 			ClearPending();
-			string a1 = Pending("P001", "压缩机", 120, 2), b1 = Pending("P003", "电机", 60, 1), none = Pending("P004", "排水泵", 35, 1);
+			string a1 = Pending("P001", "压缩机", 120, 2), b1 = Pending("P003", "电机", 60, 1), none = Pending("P004", "排水泵", 35, 1), unplaced = Pending("P005", "温控器", 12, 1);
 			double reserved = Stock("ST_TEMP_TRACK_HEAD", 1, "P001");
 			Assert.Equal("/Library/WebListPage.aspx?Source=OrderBillInHead", RunPage("CreateOrderBillPage", Head, ""));
 			Assert.NotEqual(SlipOf(a1), SlipOf(b1));
 			Assert.Equal("A1", Scalar("SELECT AB_BGY FROM ST_ORDER_BILL WHERE AB_STATUS = '打印' AND AB_ID = " + SlipOf(a1)));
+			Assert.Equal("", Scalar("SELECT AB_BGY FROM ST_ORDER_BILL WHERE AB_STATUS = '打印' AND AB_ID = " + SlipOf(unplaced)));
 			Assert.Equal(reserved + 2, Stock("ST_TEMP_TRACK_HEAD", 1, "P001"));
 			Assert.Equal("已发放", Scalar("SELECT AB_STATUS FROM ST_APPLY_BILL WHERE AB_ID = " + a1));
 			Assert.Equal("缺件", Scalar("SELECT AB_STATUS FROM ST_APPLY_BILL WHERE AB_ID = " + none));
@@ -32,7 +33,7 @@ namespace Spares.Tests
 
 			OrderBillInHeadDataSet list = Open<OrderBillInHeadDataSet>(Head);
 			list.FillList(Form());
-			Assert.Equal(2, list.Tables["ST_ORDER_BILL"].Rows.Count);
+			Assert.Equal(3, list.Tables["ST_ORDER_BILL"].Rows.Count);
 		}
 
 		[Fact]
@@ -63,6 +64,13 @@ namespace Spares.Tests
 		[Fact]
 		public void PackingWritesBoxSendBillLogsChargesAndArchivesTheSlip()
 		{
+			ClearPending();
+			string waiting = Pending("P001", "压缩机", 120, 1);
+			RunPage("CreateOrderBillPage", Head, "");
+			RunPage("ConfirmFafangBillPage", Head, "ID=" + SlipOf(waiting));
+			Assert.False(Pack(SlipOf(waiting), "BOX-NONE", "0"));
+			Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM ST_SEND_BILL WHERE AB_PACKAGE_NO = 'BOX-NONE'"));
+
 			double shopLimit = Number("SELECT ML_LIMIT FROM ST_MONEY_LIMIT WHERE ML_SHOP_ID = 3"), centerLimit = Number("SELECT ML_LIMIT FROM ST_MONEY_LIMIT WHERE ML_SHOP_ID = 2");
 			string id = Packed("P002", "门封条", 2, "BOX-PACK");
 			Assert.Equal(3, Number("SELECT PK_RECEIVE_COM FROM ST_PACKAGE WHERE PK_CREATE_COM_ID = 1 AND PK_PACKAGE_NO = 'BOX-PACK'"));
@@ -105,6 +113,14 @@ namespace Spares.Tests
 			Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM ST_APPLY_BILL WHERE AB_ID = " + id));
 			Assert.Equal("04", Scalar("SELECT AB_WF_STATUS FROM ST_SEND_BILL_HISTORY WHERE AB_ID = " + send));
 			Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM ST_SEND_BILL_DETAIL WHERE ABD_AB_ID = " + send));
+
+			// A box whose application is no longer in the live tables (archived) is still stocked in.
+			string gone = Packed("P001", "压缩机", 1, "BOX-GONE");
+			Scalar("DELETE FROM ST_APPLY_BILL_DETAIL WHERE ABD_AB_ID = " + gone + "; DELETE FROM ST_APPLY_BILL WHERE AB_ID = " + gone);
+			stock = Stock("ST_STOCK_TRACK_SHOP_NEW", 3, "P001");
+			shop = Open<SparesStockInShop>(Shop, "Type=StockIn");
+			Assert.True(shop.Post(PageStyle.Update, Form("ST_SEND_BILL.AB_ID.0", Scalar("SELECT AB_ID FROM ST_SEND_BILL WHERE AB_PACKAGE_NO = 'BOX-GONE'").ToString())));
+			Assert.Equal(stock + 1, Stock("ST_STOCK_TRACK_SHOP_NEW", 3, "P001"));
 		}
 
 		[Fact]
@@ -134,8 +150,11 @@ namespace Spares.Tests
 		{
 			ClearPending();
 			Pending("P004", "排水泵", 35, 2);
+			string center = Apply<ApplySparesCenterDataSet>(Center, "P004", "排水泵", 35, 1);
+			RunPage("ApplySparesSend", Center, "ID=" + center + "&RetURL=/list.aspx");
 			RunPage("CreateOrderBillPage", Head, "");
-			string line = Scalar("SELECT MAX(ABD_ID) FROM V_QUEJIAN WHERE ABD_INVOICE_NO = 'P004'").ToString();
+			string line = Scalar("SELECT MAX(ABD_ID) FROM V_QUEJIAN WHERE AB_RECEIVE_SHOP = 3 AND ABD_INVOICE_NO = 'P004'").ToString();
+			string centerLine = Scalar("SELECT ABD_ID FROM V_QUEJIAN WHERE ABD_AB_ID = " + center).ToString();
 			QTQueJianDataSet other = Open<QTQueJianDataSet>(Shop);
 			other.FillList(Form());
 			Assert.Single(other.Tables["V_QUEJIAN"].Select("ABD_ID = " + line));
@@ -143,12 +162,16 @@ namespace Spares.Tests
 			fridge.FillList(Form());
 			Assert.Empty(fridge.Tables["V_QUEJIAN"].Select("ABD_ID = " + line));
 
-			AllQueJianDataSet all = Open<AllQueJianDataSet>(Head);
+			AllQueJianDataSet all = Open<AllQueJianDataSet>(Shop);
 			all.FillEdit(PageStyle.Update, line);
 			Assert.NotEmpty(all.Tables["ST_APPLY_BILL_DETAIL"].Select("ABD_ID = " + line));
-			all = Open<AllQueJianDataSet>(Head);
+			Assert.Empty(all.Tables["ST_APPLY_BILL_DETAIL"].Select("ABD_ID = " + centerLine));
+			all = Open<AllQueJianDataSet>(Shop);
 			Assert.True(all.Post(PageStyle.Update, Form("ST_APPLY_BILL_DETAIL.ABD_ID.0", line, "ST_APPLY_BILL_DETAIL.ABD_NOTE.0", "wait for supplier")));
 			Assert.Equal("wait for supplier", Scalar("SELECT ABD_NOTE FROM ST_APPLY_BILL_DETAIL WHERE ABD_ID = " + line));
+			all = Open<AllQueJianDataSet>(Shop);
+			Assert.ThrowsAny<Exception>(() => all.Post(PageStyle.Update, Form("ST_APPLY_BILL_DETAIL.ABD_ID.0", centerLine, "ST_APPLY_BILL_DETAIL.ABD_NOTE.0", "by the shop")));
+			Assert.Equal(DBNull.Value, Scalar("SELECT ABD_NOTE FROM ST_APPLY_BILL_DETAIL WHERE ABD_ID = " + centerLine));
 			Assert.Equal("../Library/WebListPage.aspx?Source=QueJian", all.GetDefaultPage(PageStyle.Update, true));
 			Assert.Equal("../Library/WebListPage.aspx?Source=KTQueJian", new KTQueJianDataSet().GetDefaultPage(PageStyle.Update, true));
 			Assert.Equal("../Library/WebListPage.aspx?Source=QTQueJian", new QTQueJianDataSet().GetDefaultPage(PageStyle.Update, true));
@@ -167,12 +190,12 @@ namespace Spares.Tests
 			Assert.Equal(Stock("ST_STOCK_TRACK_CENTER_NEW", 1, "P001"), ds.Tables["ST_APPLY_BILL_DETAIL"].Rows[0]["ABD_NUM1"]);
 			ds = Open<ApplySparesInHeadDataSet>(Head);
 			Assert.True(ds.Post(PageStyle.Update, Form("ST_APPLY_BILL.AB_ID.0", id, "ST_APPLY_BILL_DETAIL.ABD_ID.0", "-1",
-				"ST_APPLY_BILL_DETAIL.ABD_INVOICE_NO.0", "P003", "ST_APPLY_BILL_DETAIL.ABD_INVOICE_NAME.0", "电机", "ST_APPLY_BILL_DETAIL.ABD_NUM.0", "4")));
-			Assert.Equal(4, Number("SELECT ABD_NUM4 FROM ST_APPLY_BILL_DETAIL WHERE ABD_INVOICE_NO = 'P003' AND ABD_AB_ID = " + id));
+				"ST_APPLY_BILL_DETAIL.ABD_INVOICE_NO.0", "P005", "ST_APPLY_BILL_DETAIL.ABD_INVOICE_NAME.0", "温控器", "ST_APPLY_BILL_DETAIL.ABD_NUM.0", "4")));
+			Assert.Equal(4, Number("SELECT ABD_NUM4 FROM ST_APPLY_BILL_DETAIL WHERE ABD_INVOICE_NO = 'P005' AND ABD_AB_ID = " + id));
 
 			RunPage("ConfirmCreateOrderBillPage", Head, "ID=" + id);
 			Assert.Equal("已发放", Scalar("SELECT AB_STATUS FROM ST_APPLY_BILL WHERE AB_ID = " + id));
-			Assert.Equal(4, Number("SELECT O.ABD_PRINT_NUM FROM ST_ORDER_BILL_DETAIL O JOIN ST_APPLY_BILL_DETAIL A ON O.ABD_APPLY_ID = A.ABD_ID WHERE A.ABD_INVOICE_NO = 'P003' AND A.ABD_AB_ID = " + id));
+			Assert.Equal(4, Number("SELECT O.ABD_PRINT_NUM FROM ST_ORDER_BILL_DETAIL O JOIN ST_APPLY_BILL_DETAIL A ON O.ABD_APPLY_ID = A.ABD_ID WHERE A.ABD_INVOICE_NO = 'P005' AND A.ABD_AB_ID = " + id));
 
 			string other = Pending("P002", "门封条", 25, 1);
 			Assert.Equal("/Library/WebListPage.aspx?Source=ApplyBillInHead", RunPage("FinishBillPage", Head, "ID=" + other));

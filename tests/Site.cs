@@ -127,8 +127,8 @@ namespace Spares.Tests
 			return Scalar("SELECT MAX(O.ABD_AB_ID) FROM ST_ORDER_BILL_DETAIL O JOIN ST_APPLY_BILL_DETAIL A ON O.ABD_APPLY_ID = A.ABD_ID WHERE A.ABD_AB_ID = " + applyId).ToString();
 		}
 
-		/// <summary>Packs every open line of the slip into box through the pack form.</summary>
-		public static bool Pack(string slip, string box)
+		/// <summary>Packs every open line of the slip into box through the pack form, all it has left or num of each.</summary>
+		public static bool Pack(string slip, string box, string num = null)
 		{
 			OrderPackInHeadDataSet ds = Open<OrderPackInHeadDataSet>(Head);
 			NameValueCollection form = Form("ST_ORDER_BILL.AB_ID.0", slip, "ST_PACKAGE.PK_PACKAGE_NO.0", box, "ST_PACKAGE.PK_PKG_SEND_DATE.0", "");
@@ -136,7 +136,7 @@ namespace Spares.Tests
 			for (int i = 0; i < lines.Rows.Count; i++)
 			{
 				form.Add("ST_ORDER_BILL_DETAIL.ABD_ID." + i, lines.Rows[i][0].ToString());
-				form.Add("ST_ORDER_BILL_DETAIL.ABD_SEND_NUM." + i, lines.Rows[i][1].ToString());
+				form.Add("ST_ORDER_BILL_DETAIL.ABD_SEND_NUM." + i, num ?? lines.Rows[i][1].ToString());
 				form.Add("ST_ORDER_BILL_DETAIL.ABD_RECEIVE_COM." + i, lines.Rows[i][2].ToString());
 			}
 			return ds.Post(PageStyle.Update, form);

@@ -134,11 +134,13 @@ namespace Elderel.Library2.Data
 			get { return KeyFields.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries); }
 		}
 
-		/// <summary>Runs sql and appends its rows to dataSet.Tables[tableName].</summary>
+		/// <summary>Runs sql and appends its rows to dataSet.Tables[tableName], limited by the data set's data right on that table.</summary>
 		public void ChangeSql(string sql, string tableName, IDbConnection conn, DataSet dataSet)
 		{
 			TableName = tableName;
-			Db.Fill(dataSet, tableName, conn, sql);
+			List<object> args = new List<object>();
+			string right = dataSet is XmlDataSet owner ? owner.RightCondition(tableName, args) : "";
+			Db.Fill(dataSet, tableName, conn, right == "" ? sql : "SELECT * FROM (" + sql + ") R WHERE " + right, args.ToArray());
 		}
 
 		/// <summary>Appends the rows of this table that match condition (a WHERE clause).</summary>

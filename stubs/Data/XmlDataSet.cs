@@ -126,17 +126,7 @@ namespace Elderel.Library2.Data
 					args.Add(day.AddDays(1));
 				}
 			}
-			if (SupportData)
-			{
-				DataRightEventArgs e = new DataRightEventArgs(viewInfo.TableName);
-				SetRightProperties(e);
-				if (!e.Checked && e.RightType == "com")
-				{
-					sqlCon = StringUtil.GetSqlCon(sqlCon, e.OwnerField + " IN (WITH RECURSIVE O(ID) AS (SELECT @p" + args.Count +
-						" UNION ALL SELECT ORG_ID FROM SYS_ORGANIZATION JOIN O ON ORG_PARENT_ID = O.ID) SELECT ID FROM O)");
-					args.Add(Info.RoleID);
-				}
-			}
+			sqlCon = StringUtil.GetSqlCon(sqlCon, RightCondition(viewInfo.TableName, args));
 			string from_ = " FROM " + viewInfo.TableName + (sqlCon.Length > 0 ? " WHERE " + sqlCon : "");
 			int total = Convert.ToInt32(Db.Scalar(DbConnection, null, "SELECT COUNT(*)" + from_, args.ToArray()));
 			Db.Fill(this, viewInfo.TableName, DbConnection, "SELECT " + viewInfo.Fields + from_ + " ORDER BY " + order +
@@ -147,6 +137,21 @@ namespace Elderel.Library2.Data
 			SetPageInfo("PAGE_COUNT", (total + pageSize - 1) / pageSize);
 			SetPageInfo("TOTAL", total);
 			MidSearchFields.FillDataSet(this);
+		}
+
+		/// <summary>
+		/// When SupportData, the data right on the rows read into tableName: with RightType "com", its OwnerField
+		/// is the user's organisation or one below it. "" when there is none; its value is added to args.
+		/// </summary>
+		internal string RightCondition(string tableName, List<object> args)
+		{
+			if (!SupportData) return "";
+			DataRightEventArgs e = new DataRightEventArgs(tableName);
+			SetRightProperties(e);
+			if (e.Checked || e.RightType != "com") return "";
+			args.Add(Info.RoleID);
+			return e.OwnerField + " IN (WITH RECURSIVE O(ID) AS (SELECT @p" + (args.Count - 1) +
+				" UNION ALL SELECT ORG_ID FROM SYS_ORGANIZATION JOIN O ON ORG_PARENT_ID = O.ID) SELECT ID FROM O)";
 		}
 
 		/// <summary>The empty tables of TableInfoCollection and a new main row, which takes the posted main row's values.</summary>
