@@ -12,7 +12,7 @@ namespace Elderel.AlviZo.Data
 	/// Base for the missing-part reports; each subclass gives a product-category filter over the
 	/// V_QUEJIAN view.
 	/// </summary>
-	public abstract class QuanJianBaseDataSet: XmlDataSet
+	public abstract class QueJianBaseDataSet: XmlDataSet
 	{
 		private string[] IeXslFiles = new string[6] { "", "", "ApplySpares/QueJianUpdate.xslt" ,
 							"", "", "ApplySpares/QueJianList.xslt" };
@@ -24,7 +24,7 @@ namespace Elderel.AlviZo.Data
 		/// </summary>
 		protected abstract string GetListCondition();
 
-		public QuanJianBaseDataSet():base()
+		public QueJianBaseDataSet():base()
 		{
 			TableName = "ST_APPLY_BILL_DETAIL";
 			KeyFields = "ABD_ID";
@@ -117,7 +117,7 @@ namespace Elderel.AlviZo.Data
 	}
 
 	[DataSet("BXQueJian",Description="冰箱缺件",Author	= "dev", CreateDate = "2004-09-17")]
-	public class BXQueJianDataSet:QuanJianBaseDataSet
+	public class BXQueJianDataSet:QueJianBaseDataSet
 	{
 		public BXQueJianDataSet() : base()
 		{
@@ -135,7 +135,7 @@ namespace Elderel.AlviZo.Data
 
 
 	[DataSet("KTQueJian",Description="空调缺件",Author	= "dev", CreateDate = "2004-09-17")]
-	public class KTQueJianDataSet:QuanJianBaseDataSet
+	public class KTQueJianDataSet:QueJianBaseDataSet
 	{
 		public KTQueJianDataSet() : base()
 		{
@@ -149,7 +149,7 @@ namespace Elderel.AlviZo.Data
 	}
 
 	[DataSet("QTQueJian",Description="其他缺件",Author	= "dev", CreateDate = "2004-09-17")]
-	public class QTQueJianDataSet:QuanJianBaseDataSet
+	public class QTQueJianDataSet:QueJianBaseDataSet
 	{
 		public QTQueJianDataSet() : base()
 		{
@@ -163,7 +163,7 @@ namespace Elderel.AlviZo.Data
 	}
 
 	[DataSet("QueJian",Description="缺件",Author	= "dev", CreateDate = "2004-09-17")]
-	public class AllQueJianDataSet:QuanJianBaseDataSet
+	public class AllQueJianDataSet:QueJianBaseDataSet
 	{
 		public AllQueJianDataSet() : base()
 		{
