@@ -535,7 +535,6 @@ namespace Elderel.AlviZo.Data
 
 		public override bool CheckError(string value,int position)
 		{
-			ISupportInfos isp = this.DataSet as ISupportInfos;
 			try
 			{
 				double num =double.Parse(value);
@@ -548,14 +547,14 @@ namespace Elderel.AlviZo.Data
 					return false;
 
 
-				string id = ((DataSet)this.DataSet).Tables["ST_APPLY_BILL"].Rows[0]["AB_ID"].ToString();
+				string id = this.DataSet.Tables["ST_APPLY_BILL"].Rows[0]["AB_ID"].ToString();
 				
 				if(fTempTableName == string.Empty)
-					fStockNum = StockUtil.GetInvoiceNum(fShopID,foreID,fTrackTableName,((BaseDataSet)this.DataSet).DbConnection);
+					fStockNum = StockUtil.GetInvoiceNum(fShopID,foreID,fTrackTableName,this.DataSet.DbConnection);
 				else
-					fStockNum = StockUtil.GetInvoiceNum(fShopID, foreID, fTrackTableName,fTempTableName,((BaseDataSet)this.DataSet).DbConnection); 
+					fStockNum = StockUtil.GetInvoiceNum(fShopID, foreID, fTrackTableName,fTempTableName,this.DataSet.DbConnection); 
 				//当前库存减去已经被申请过的物料（还没有处理的申清单）
-				double appliedNum = double.Parse(DataSetUtil.ExecuteScalar(String.Format("SELECT ISNULL(SUM(ABD_NUM),0) FROM ST_APPLY_BILL LEFT OUTER JOIN ST_APPLY_BILL_DETAIL ON AB_ID = ABD_AB_ID WHERE AB_BILL_TYPE in (19,24) AND AB_SEND_SHOP = '{0}' AND ABD_INVOICE_NO = '{1}' AND AB_ID != '{2}'",fShopID.Replace("'", "''"),foreID.Replace("'", "''"),id.Replace("'", "''")),((BaseDataSet)this.DataSet).DbConnection).ToString());
+				double appliedNum = double.Parse(DataSetUtil.ExecuteScalar(String.Format("SELECT ISNULL(SUM(ABD_NUM),0) FROM ST_APPLY_BILL LEFT OUTER JOIN ST_APPLY_BILL_DETAIL ON AB_ID = ABD_AB_ID WHERE AB_BILL_TYPE in (19,24) AND AB_SEND_SHOP = '{0}' AND ABD_INVOICE_NO = '{1}' AND AB_ID != '{2}'",fShopID.Replace("'", "''"),foreID.Replace("'", "''"),id.Replace("'", "''")),this.DataSet.DbConnection).ToString());
 				this.fStockNum -= appliedNum;
 
 				return num <= fStockNum;			

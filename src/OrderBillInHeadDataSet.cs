@@ -408,7 +408,7 @@ namespace Elderel.AlviZo.Data
                 IDbTransaction trans = DbConnection.BeginTransaction(IsolationLevel.ReadUncommitted);
                 try
                 {
-                    Elderel.Model2.Stock2.Stock st = new Elderel.Model2.Stock2.Stock((XmlDataSet)this, "ST_STOCK_BILL_HEAD", "ST_STOCK_DETAIL_HEAD", "ST_STOCK_TRACK_HEAD", "ST_TEMP_TRACK_HEAD");
+                    Elderel.Model2.Stock2.Stock st = new Elderel.Model2.Stock2.Stock(this, "ST_STOCK_BILL_HEAD", "ST_STOCK_DETAIL_HEAD", "ST_STOCK_TRACK_HEAD", "ST_TEMP_TRACK_HEAD");
                     SQLTableInfoCollection tableInfosOut = st.Stock2Temp(tableStock, "ABD_NUM", "1", trans);
                     tableInfosOut.SetTransaction(trans);
                     tableInfosOut.Update(this);
@@ -560,7 +560,7 @@ namespace Elderel.AlviZo.Data
             IDbTransaction trans = DbConnection.BeginTransaction(IsolationLevel.ReadUncommitted);
             try
             {
-                Elderel.Model2.Stock2.Stock st = new Elderel.Model2.Stock2.Stock((XmlDataSet)this, "ST_STOCK_BILL_HEAD", "ST_STOCK_DETAIL_HEAD", "ST_STOCK_TRACK_HEAD", "ST_TEMP_TRACK_HEAD");
+                Elderel.Model2.Stock2.Stock st = new Elderel.Model2.Stock2.Stock(this, "ST_STOCK_BILL_HEAD", "ST_STOCK_DETAIL_HEAD", "ST_STOCK_TRACK_HEAD", "ST_TEMP_TRACK_HEAD");
                 // The whole printed quantity leaves reserved stock, then only the issued quantity
                 // is booked out; the difference stays in stock.
                 SQLTableInfoCollection tableInfosIn = st.Temp2Stock(tableStock, "ABD_PRINT_NUM", "1", trans);

@@ -43,8 +43,4 @@ namespace Elderel.Library2.Data
 		public int UserID { get; }
 		public int RoleID { get; }
 	}
-
-	public interface ISupportInfos
-	{
-	}
 }

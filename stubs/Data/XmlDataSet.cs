@@ -25,7 +25,7 @@ namespace Elderel.Library2.Data
 		}
 	}
 
-	public class XmlDataSet : BaseDataSet, ISupportInfos
+	public class XmlDataSet : BaseDataSet
 	{
 		public const int PAGE_SIZE = 20;
 		private ResourceManager fRcManager;
