@@ -323,25 +323,25 @@ namespace Elderel.AlviZo.Data
 
 				// Builds one row per part with the total quantity across all slips, for the stock
 				// deduction. Two slip lines of 3 and 2 for the same part become one row of 5.
-				DataTable dtInst = new DataTable("ST_ORDER_DETAIL");
-				dtInst.Columns.Add("ABD_INVOICE_NO", typeof(string));
-				dtInst.Columns.Add("ABD_NUM", typeof(double));
-				dtInst.Columns.Add("ABD_BAR_CODE1", typeof(string));
-				dtInst.Columns.Add("ABD_BAR_CODE2", typeof(string));
-				dtInst.PrimaryKey = new DataColumn[]{dtInst.Columns["ABD_INVOICE_NO"]};
+				DataTable dtStock = new DataTable("ST_ORDER_DETAIL");
+				dtStock.Columns.Add("ABD_INVOICE_NO", typeof(string));
+				dtStock.Columns.Add("ABD_NUM", typeof(double));
+				dtStock.Columns.Add("ABD_BAR_CODE1", typeof(string));
+				dtStock.Columns.Add("ABD_BAR_CODE2", typeof(string));
+				dtStock.PrimaryKey = new DataColumn[]{dtStock.Columns["ABD_INVOICE_NO"]};
 
 				// Only part and quantity are filled in; the bar-code columns stay empty.
 				foreach (DataRow row in Tables[orderDetailInfo.TableName].Rows)
 				{
-					DataRow nRow = dtInst.Rows.Find(row["ABD_INVOICE_NO"].ToString());
+					DataRow nRow = dtStock.Rows.Find(row["ABD_INVOICE_NO"].ToString());
 					if (nRow == null)
 					{
-						nRow = dtInst.NewRow();
+						nRow = dtStock.NewRow();
 						nRow.BeginEdit();
 						nRow["ABD_INVOICE_NO"] = row["ABD_INVOICE_NO"];
 						nRow["ABD_NUM"] = row["ABD_NUM"];
 						nRow.EndEdit();
-						dtInst.Rows.Add(nRow);
+						dtStock.Rows.Add(nRow);
 					}
 					else
 						nRow["ABD_NUM"] = double.Parse(nRow["ABD_NUM"].ToString()) + double.Parse(row["ABD_NUM"].ToString());
@@ -369,7 +369,7 @@ namespace Elderel.AlviZo.Data
 					Stock stock= new Stock(this, "ST_STOCK_BILL_HEAD","ST_STOCK_DETAIL_HEAD", "ST_STOCK_TRACK_HEAD","ST_TEMP_TRACK_HEAD");
 					// Stock is moved first; the bill tables are saved after it, inside the same
 					// transaction.
-					SQLTableInfoCollection infos = stock.Stock2Temp(dtInst, "ABD_NUM", "1", tran);
+					SQLTableInfoCollection infos = stock.Stock2Temp(dtStock, "ABD_NUM", "1", tran);
 					infos.SetTransaction(tran);
 					infos.Update(this);
 

@@ -260,9 +260,9 @@ WHERE ABD_AB_ID IN(SELECT AB_ID FROM ST_APPLY_BILL WHERE AB_BILL_TYPE=13 AND AB_
 		/// <param name="tableName"></param>
 		/// <param name="fieldName"></param>
 		/// <param name="displayName"></param>
-		/// <param name="postion"></param>
-		public DupCodeErrorObject(string tableName,string fieldName,string displayName,int postion) : 
-			base(tableName,fieldName,displayName,postion)
+		/// <param name="position"></param>
+		public DupCodeErrorObject(string tableName,string fieldName,string displayName,int position) : 
+			base(tableName,fieldName,displayName,position)
 		{
 		}		
 	}

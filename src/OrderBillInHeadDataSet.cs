@@ -444,16 +444,16 @@ namespace Elderel.AlviZo.Data
         public void ConfirmFafang(string id)
         {
             FunctionRight.CheckSubFunction("02", "187");
-            SQLTableInfo tableObill = new SQLTableInfo("*", "AB_ID", "ST_APPLY_BILL", this);
+            SQLTableInfo tableAb = new SQLTableInfo("*", "AB_ID", "ST_APPLY_BILL", this);
             SQLTableInfo tableAbd = new SQLTableInfo("*", "ABD_ID", "ST_APPLY_BILL_DETAIL", this);
             SQLTableInfo tableObd = new SQLTableInfo("*", "ABD_ID", "ST_ORDER_BILL_DETAIL", this);
             SQLTableInfo tableAbdLog = new SQLTableInfo("*", "LOG_ID", "ST_APPLY_DETAIL_LOG", this);
 
-            tableObill.FillData(this, DbConnection, "where 0=1");
+            tableAb.FillData(this, DbConnection, "where 0=1");
             tableAbd.FillData(this, DbConnection, "where 0=1");
             tableAbdLog.FillData(this, DbConnection, "where 0=1");
             TableInfo.SetKeyValueAndFill(DbConnection, id, this);
-            Tables[tableObill.TableName].PrimaryKey = new DataColumn[] {Tables[tableObill.TableName].Columns["AB_ID"]};
+            Tables[tableAb.TableName].PrimaryKey = new DataColumn[] {Tables[tableAb.TableName].Columns["AB_ID"]};
             tableObd.FillData(this, DbConnection, string.Format("where ABD_AB_ID='{0}'", QuoteSql(id)));
             // Stops a second confirmation of the same slip.
             if (Tables[TableName].Rows[0]["AB_STATUS"].ToString() == "已发放")
@@ -508,9 +508,9 @@ namespace Elderel.AlviZo.Data
                     rowAbd.EndEdit();
                     // The request header may already be loaded by an earlier line of the same
                     // request; Find prevents loading it twice.
-                    DataRow rowBill = Tables[tableObill.TableName].Rows.Find(rowAbd["ABD_AB_ID"].ToString());
+                    DataRow rowBill = Tables[tableAb.TableName].Rows.Find(rowAbd["ABD_AB_ID"].ToString());
                     if (rowBill == null)
-                        rowBill = tableObill.SetKeyValueAndFill(DbConnection, rowAbd["ABD_AB_ID"].ToString(), this);
+                        rowBill = tableAb.SetKeyValueAndFill(DbConnection, rowAbd["ABD_AB_ID"].ToString(), this);
                     rowBill.BeginEdit();
                     rowBill["AB_STATUS"] = "缺件";
                     rowBill.EndEdit();
@@ -548,12 +548,12 @@ namespace Elderel.AlviZo.Data
             }
             TableInfo.SetCommands(AdapterCommand.Update, DbConnection);
             tableObd.SetCommands(AdapterCommand.Update, DbConnection);
-            tableObill.SetCommands(AdapterCommand.Update, DbConnection);
+            tableAb.SetCommands(AdapterCommand.Update, DbConnection);
             tableAbd.SetCommands(AdapterCommand.Update, DbConnection);
             tableAbdLog.SetCommands(AdapterCommand.SelectInsert, DbConnection);
 
             TableInfoCollection.Add(tableObd);
-            TableInfoCollection.Add(tableObill);
+            TableInfoCollection.Add(tableAb);
             TableInfoCollection.Add(tableAbd);
             TableInfoCollection.Add(tableAbdLog);
             DbConnection.Open();

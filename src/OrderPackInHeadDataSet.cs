@@ -342,18 +342,18 @@ namespace Elderel.AlviZo.Data
 		protected override void ApplyDatas(IDbTransaction transaction)
 		{
 			// The order counts as finished only when every loaded line has zero left.
-			bool havaFinished = true;
+			bool haveFinished = true;
 			foreach(DataRow row in Tables["ST_ORDER_BILL_DETAIL"].Rows)
 				if(row["ABD_LEAVE_NUM"].ToString() != "0")
 				{
-					havaFinished = false;
+					haveFinished = false;
 					break;
 				}
 			
 			// On completion, inside the same transaction, the order is marked finished, its header
 			// and lines are copied to the history tables, then deleted; the copy must come before
 			// the delete.
-			if(havaFinished)
+			if(haveFinished)
 			{
 				DataSetUtil.ExecuteScalar(
 					string.Format("UPDATE ST_ORDER_BILL SET AB_IS_FINISH=1,AB_FINISH_DATE=getdate(),AB_STATUS='结束' WHERE AB_ID='{0}'",SqlText(Tables[TableName].Rows[0]["AB_ID"])),DbConnection,transaction);
