@@ -161,7 +161,7 @@ namespace Elderel.AlviZo.Data
         /// <param name="id"></param>
         public void SendToHead(string id)
         {
-            this.FunctionRight.CheckSubFunction("06", "152");
+            this.FunctionRight.CheckSubFunction("06", FunctionKey);
 
             if (TableInfo.SetKeyValueAndFill(DbConnection, id, this) == null)
             {
@@ -196,7 +196,7 @@ namespace Elderel.AlviZo.Data
         /// <param name="id">要发送的申请单id</param>
         public void SendToCenter(string id)
         {
-            this.FunctionRight.CheckSubFunction("07", "152");
+            this.FunctionRight.CheckSubFunction("07", FunctionKey);
             //加载内容
             if (TableInfo.SetKeyValueAndFill(DbConnection, id, this) == null)
             {
@@ -217,7 +217,7 @@ namespace Elderel.AlviZo.Data
             TableInfo.SetCommands(AdapterCommand.Update, DbConnection);
             CommitData();
             //执行工作流
-            WorkFlowCreator.CreateWorkFlow(24, "ApplyShopWFCreate", this, id, "");
+            WorkFlowCreator.CreateWorkFlow(WFModelId, "ApplyShopWFCreate", this, id, "");
         }
 
         /// <summary>
