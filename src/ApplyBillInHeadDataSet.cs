@@ -291,8 +291,7 @@ namespace Elderel.AlviZo.Data
 					{
 						// If price or quantity cannot be parsed, the line amount is stored as 0
 						// rather than stopping the slip.
-						double sum = double.Parse(theRow["ABD_PRICE"].ToString()) * double.Parse(theRow["ABD_NUM"].ToString());
-						theRow["ABD_SUM"] = sum;
+						theRow["ABD_SUM"] = double.Parse(theRow["ABD_PRICE"].ToString()) * double.Parse(theRow["ABD_NUM"].ToString());
 					}
 					catch
 					{

@@ -69,8 +69,6 @@ namespace Elderel.AlviZo.Data
 
 			foreach(DataRow dr in this.PostDataSet.Tables["ST_APPLY_BILL_DETAIL"].Rows)
 			{
-                strId="";
-                strRp_no="";
                 strRp_no = dr["ABD_RP_ID"].ToString().Trim();
                 if(strRp_no.Length > 0)
                 {

@@ -147,10 +147,8 @@ namespace Elderel.AlviZo.Data
 #region
 				int receiverId = int.Parse(applyBillDataRow["AB_RECEIVE_SHOP"].ToString());
 
-				// ORG_LEVEL decides the recipients below; a missing organisation gives a null here
-				// and ToString throws.
-				object level = DataSetUtil.ExecuteScalar(string.Format(@"SELECT ORG_LEVEL FROM SYS_ORGANIZATION WHERE ORG_ID = {0}", receiverId), DbConnection);
-				string ORG_LEVEL = level.ToString();
+				// ORG_LEVEL decides the recipients below.
+				string orgLevel = DataSetUtil.ExecuteScalar(string.Format(@"SELECT ORG_LEVEL FROM SYS_ORGANIZATION WHERE ORG_ID = {0}", receiverId), DbConnection).ToString();
 				
 				//消息
 				System.Data.DataRow messageRow = Tables["SYS_MESSAGE"].NewRow();
@@ -175,11 +173,10 @@ namespace Elderel.AlviZo.Data
 				Tables["SYS_MESSAGE_PERSON"].Rows.Add(messageRow);
 				
 				
-				// Placeholder only; both branches overwrite it.
-				string userID = "1";
+				string userID;
 				
 				// 如果接收方是服务中心
-				if(ORG_LEVEL == "03")
+				if(orgLevel == "03")
 				{
 					userID = DataSetUtil.ExecuteScalar(string.Format(@"SELECT UP_USER_ID FROM UR_PART LEFT OUTER JOIN UR_USERS_PART ON PART_ID=UP_PART_ID  LEFT OUTER JOIN UR_USERS ON USER_ID = UP_USER_ID WHERE PART_ID = 6010 AND USER_ORG_ID = {0}", receiverId), DbConnection).ToString();
 					//消息发送到财务人员

@@ -325,8 +325,7 @@ namespace Elderel.AlviZo.Data
                         // failing the whole run.
                         try
                         {
-                            double sum = double.Parse(rowOBD["ABD_PRICE"].ToString())*double.Parse(rowOBD["ABD_NUM"].ToString());
-                            rowOBD["ABD_SUM"] = sum;
+                            rowOBD["ABD_SUM"] = double.Parse(rowOBD["ABD_PRICE"].ToString())*double.Parse(rowOBD["ABD_NUM"].ToString());
                         }
                         catch
                         {

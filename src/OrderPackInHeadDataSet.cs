@@ -217,8 +217,7 @@ namespace Elderel.AlviZo.Data
 				{
 					detail = Tables[detailInfo.TableName].Rows.Find(row["ABD_ID"].ToString());
 
-					DataRow send_Detail;
-					send_Detail = Tables["ST_SEND_BILL_DETAIL"].NewRow();
+					DataRow send_Detail = Tables["ST_SEND_BILL_DETAIL"].NewRow();
 					send_Detail.BeginEdit();
 					send_Detail["ABD_ID"] = UniIdProc.Execute(DbConnection,"ST_SEND_BILL_DETAIL");
 					send_Detail["ABD_AB_ID"] = Tables["ST_SEND_BILL"].Rows[0]["AB_ID"];
