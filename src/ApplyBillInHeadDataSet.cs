@@ -148,19 +148,8 @@ namespace Elderel.AlviZo.Data
 		{
 			// This flag is a static field of OrderBillInHeadDataSet, so it is shared by every
 			// request in the application domain. While it is set, issuing and force-closing
-			// both refuse to start, and a refused call leaves it to its holder. It is tested and
-			// set under the lock, so no two requests both find it clear.
-			lock (OrderBillInHeadDataSet.fCreatingLock)
-			{
-				if (OrderBillInHeadDataSet.fIsCreating)
-				{
-					ErrorPageException ep = new ErrorPageException();
-					ep.ErrorTitle = "并发操作";
-					ep.ErrorBody = "已经有人在打印，请稍等。";
-					throw ep;
-				}
-				OrderBillInHeadDataSet.fIsCreating = true;
-			}
+			// both refuse to start, and a refused call leaves it to its holder.
+			OrderBillInHeadDataSet.TakeCreatingFlag();
 			try
 			{
 				//申请单记录集
@@ -402,17 +391,7 @@ namespace Elderel.AlviZo.Data
 		/// </summary>
 		public void FinishBill(string id)
 		{
-			lock (OrderBillInHeadDataSet.fCreatingLock)
-			{
-				if (OrderBillInHeadDataSet.fIsCreating)
-				{
-					ErrorPageException ep = new ErrorPageException();
-					ep.ErrorTitle = "并发操作";
-					ep.ErrorBody = "已经有人在打印，请稍等。";
-					throw ep;
-				}
-				OrderBillInHeadDataSet.fIsCreating = true;
-			}
+			OrderBillInHeadDataSet.TakeCreatingFlag();
 			try
 			{
 				//申请单记录集

@@ -54,22 +54,10 @@ namespace Elderel.AlviZo.Data
 		protected override void FillUpdateTables(System.Data.DataSet postDataSet)
 		{
 			base.FillUpdateTables(postDataSet);
-			ErrorPageException ErrorPageEx;
 			// Shares OrderBillInHeadDataSet's static busy flag, so a force-close and
 			// order-bill creation can never run at once in this process; the second caller
-			// gets an error page instead of waiting, and leaves the flag to its holder. The flag is
-			// tested and set under the lock, so no two requests both find it clear.
-			lock (OrderBillInHeadDataSet.fCreatingLock)
-			{
-				if (OrderBillInHeadDataSet.fIsCreating)
-				{
-					ErrorPageEx = new ErrorPageException();
-					ErrorPageEx.ErrorTitle = "并发操作";
-					ErrorPageEx.ErrorBody = "已经有人在打印，请稍等。";
-					throw ErrorPageEx;
-				}
-				OrderBillInHeadDataSet.fIsCreating = true;
-			}
+			// gets an error page instead of waiting, and leaves the flag to its holder.
+			OrderBillInHeadDataSet.TakeCreatingFlag();
 			try
 			{
 				// The flag was set after the busy check; the finally block clears it even when this

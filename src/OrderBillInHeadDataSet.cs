@@ -53,7 +53,26 @@ namespace Elderel.AlviZo.Data
         /// <summary>
         /// Held while fIsCreating is tested and set, so that no two requests both find it clear.
         /// </summary>
-        public static readonly object fCreatingLock = new object();
+        private static readonly object fCreatingLock = new object();
+
+        /// <summary>
+        /// Sets fIsCreating, or shows the busy error page and leaves the flag to its holder when it
+        /// is already set; the caller clears it in a finally.
+        /// </summary>
+        internal static void TakeCreatingFlag()
+        {
+            lock (fCreatingLock)
+            {
+                if (fIsCreating)
+                {
+                    ErrorPageException ex = new ErrorPageException();
+                    ex.ErrorTitle = "并发操作";
+                    ex.ErrorBody = "已经有人在打印，请稍等。";
+                    throw ex;
+                }
+                fIsCreating = true;
+            }
+        }
 
         public OrderBillInHeadDataSet()
         {
@@ -183,20 +202,9 @@ namespace Elderel.AlviZo.Data
         public void CreateOrderBill()
         {
             FunctionRight.CheckSubFunction("06", "187");
-            // Reject a second creation while one runs; the flag is tested and set under the lock,
-            // so two requests can't both pass, and it is reset in the outer finally, even on the
-            // early return below.
-            lock (fCreatingLock)
-            {
-                if (fIsCreating)
-                {
-                    ErrorPageException ex = new ErrorPageException();
-                    ex.ErrorTitle = "并发操作";
-                    ex.ErrorBody = "已经有人在打印，请稍等。";
-                    throw ex;
-                }
-                fIsCreating = true;
-            }
+            // Reject a second creation while one runs; the flag is reset in the outer finally,
+            // even on the early return below.
+            TakeCreatingFlag();
             try
             {
                 SQLTableInfo tableInfoAB = new SQLTableInfo("*", "AB_ID", "ST_APPLY_BILL", this);
